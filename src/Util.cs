@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Dynamic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 
 namespace RenlaRel
@@ -175,6 +176,12 @@ namespace RenlaRel
 					File.Delete( shortcutPath );
 				}        
 			}
+		}
+
+		[ComImport]
+		[Guid( "00021401-0000-0000-C000-000000000046" )]
+		class ShellLink
+		{
 		}
 
 		[ComImport]
