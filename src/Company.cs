@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 
 namespace RenlaRel
@@ -24,14 +25,16 @@ namespace RenlaRel
             }
             else
             {
-                this.DomainHome = "https://service.example/" + code;
+                this.DomainHome = ConfigurationManager.AppSettings["ServiceUrl"] + "/" + code;
             }
 
             this.DomainApp = this.DomainHome+"/hr";
         }
 
         public void Import(Dictionary<string, object> data)
-        {}
+        {
+            Name = (string)data["name"];
+        }
 
         /// <summary>
         /// Logo returns a local file path picked by customer code, and unknown codes fall back to

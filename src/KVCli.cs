@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Policy;
@@ -162,7 +163,7 @@ namespace RenlaRel
         /// </summary>
         public static async Task<Company> CheckCompany(string code)
         {
-            string prefixUrl = "https://service.example";
+            string prefixUrl = ConfigurationManager.AppSettings["ServiceUrl"];
             // The "lab" code must match the same test in the Company constructor, or the check and
             // the later requests go to different servers.
             if (code == "lab") prefixUrl = "https://staging.example/";
