@@ -18,6 +18,7 @@ namespace RenlaRel
         {
             InitializeComponent();
             instance = this;
+            WebConnectorServer.mainForm = this;
         }
 
         /// <summary>
@@ -47,6 +48,9 @@ namespace RenlaRel
             this.Hide();
             StartUpForm f = new StartUpForm(this);
             f.ShowDialog();
+            // Returning from Load shows the form, undoing a Hide that OnLoginComplete may already
+            // have made while the dialogs ran, so the hidden state is put back once it is shown.
+            if (!Visible) BeginInvoke((MethodInvoker)Hide);
         }
 
         private void button1_Click(object sender, EventArgs e)
