@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 using RenlaRel;
 
 namespace HrService
@@ -74,13 +73,29 @@ namespace HrService
             string reply;
             lock (companies)
             {
-                reply = Answer(context.Request.Url.AbsolutePath, HttpUtility.ParseQueryString(body));
+                reply = Answer(context.Request.Url.AbsolutePath, ParseForm(body));
             }
             byte[] buffer = Encoding.UTF8.GetBytes(reply);
             context.Response.ContentType = "text/plain; charset=utf-8";
             context.Response.ContentLength64 = buffer.Length;
             context.Response.OutputStream.Write(buffer, 0, buffer.Length);
             context.Response.OutputStream.Close();
+        }
+
+        static NameValueCollection ParseForm(string body)
+        {
+            var form = new NameValueCollection();
+            foreach (string pair in body.Split('&'))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq > 0) form[Unescape(pair.Substring(0, eq))] = Unescape(pair.Substring(eq + 1));
+            }
+            return form;
+        }
+
+        static string Unescape(string text)
+        {
+            return Uri.UnescapeDataString(text.Replace('+', ' '));
         }
 
         static string Answer(string path, NameValueCollection form)
