@@ -301,7 +301,7 @@ namespace RenlaRel
             if (!string.IsNullOrEmpty(ip) && System.Net.IPAddress.TryParse(ip, out IP))
             {
                 if (ZKHelper.Connect(ip, 4370, 0)) {
-                    logs = ZKHelper.GetAttLog();
+                    logs = ZKHelper.GetAttLog(from, to);
                     ZKHelper.Disconnect();
                 }
             }

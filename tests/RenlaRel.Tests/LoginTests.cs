@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -10,19 +11,19 @@ namespace RenlaRel.Tests
         public LoginTests() { TestHost.Init(); }
 
         [Fact]
-        public void Login_loads_the_user_and_company_until_logout()
+        public async Task Login_loads_the_user_and_company_until_logout()
         {
-            var wrong = Assert.Throws<AggregateException>(() => KVCli.Login("demo", "admin", "wrong").Wait());
-            Assert.StartsWith("password_incorrect", wrong.InnerException.Message);
+            var wrong = await Assert.ThrowsAsync<Exception>(() => KVCli.Login("demo", "admin", "wrong"));
+            Assert.StartsWith("password_incorrect", wrong.Message);
 
-            object session = KVCli.Login("demo", "admin", "secret").Result;
-            Assert.True(KVCli.SaveSession(session).Result);
-            Assert.True(KVCli.LoadDBConfiguation().Result);
+            object session = await KVCli.Login("demo", "admin", "secret");
+            Assert.True(await KVCli.SaveSession(session));
+            Assert.True(await KVCli.LoadDBConfiguation());
             Assert.Equal("Nguyễn Văn An", KVCli.User.FullName);
             Assert.Equal("Công ty Demo", KVCli.Company.Name);
 
-            KVCli.Logout().Wait();
-            Assert.False(KVCli.LoadDBConfiguation().Result);
+            await KVCli.Logout();
+            Assert.False(await KVCli.LoadDBConfiguation());
         }
 
         static T Field<T>(LoginForm form, string name)
