@@ -245,7 +245,7 @@ namespace RenlaRel
             text += indentString + "  name: " + ToJS(taskInfo.Name) + ",\n";
             text += indentString + "  description: " + ToJS(taskInfo.Description) + ",\n";
             text += indentString + "  progress: " + ToJS(taskInfo.Progress) + ",\n";
-            text += indentString + "  status: " + ToJS(taskInfo.Status) + "\n";
+            text += indentString + "  status: " + ToJS(taskInfo.Status.ToString()) + "\n";
             text += indentString + "}";
             return text;
         }

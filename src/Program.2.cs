@@ -305,6 +305,8 @@ namespace RenlaRel
             if (!isOnline) return;
             var name = machine.Name ?? machine.DeviceName;
             if (string.IsNullOrEmpty(name)) name = machine.SerialNumber;
+            TaskInfoManager.RemoveTaskInfoByTag(machine.SerialNumber);
+            var taskInfo = TaskInfoManager.Make(machine.SerialNumber, name, status: TaskInfoStatus.Running);
             AttLog[] logs = null;
             if (machine.Connect())
             {
@@ -320,9 +322,11 @@ namespace RenlaRel
                 await SyncAttLogsToServer(machine, dtLogs);
                 ProcessBalloonTip.ShowTip(null, null, 100);
                 ProcessBalloonTip.CloseTip(5);
+                taskInfo.Status = TaskInfoStatus.Completed;
             }
             else
             {
+                taskInfo.Status = TaskInfoStatus.Failed;
                 LanroTorTMWConnect.ShowStatusAsync($"[{name}] Đồng bộ thất bại");
                 ProcessBalloonTip.ShowTip(name, "Đồng bộ thất bại", -1);
             }

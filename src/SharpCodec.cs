@@ -194,7 +194,7 @@ namespace RenlaRel
 				offset += TYPE_BOOLEAN.Length + 1;
 				return DecodeBooleanContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_DATE.Length ) == TYPE_DATE )
+			else if( text.Substring( offset, TYPE_DATE.Length + 1 ) == TYPE_DATE + "#" )
 			{
 				offset += TYPE_DATE.Length + 1;
 				return DecodeDateContent( text, ref offset );

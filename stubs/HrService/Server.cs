@@ -73,7 +73,8 @@ namespace HrService
             string reply;
             lock (companies)
             {
-                reply = Answer(context.Request.Url.AbsolutePath, ParseForm(body));
+                try { reply = Answer(context.Request.Url.AbsolutePath, ParseForm(body)); }
+                catch (Exception e) { reply = "failed " + e.Message; }
             }
             byte[] buffer = Encoding.UTF8.GetBytes(reply);
             context.Response.ContentType = "text/plain; charset=utf-8";

@@ -20,6 +20,9 @@ namespace RenlaRel.Tests
             Assert.Equal("every_day", schedule["type"]);
             Assert.Equal(0, schedule["time"]);
             Assert.Equal(sample, SharpCodec.Encode(decoded));
+
+            var date = new DateTime(2026, 12, 1, 7, 58, 12);
+            Assert.Equal(date, ((object[])SharpCodec.Decode(SharpCodec.Encode(new object[] { date })))[0]);
         }
 
         [Fact]

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace RenlaRel.Tests
+{
+    public class SyncTests
+    {
+        public SyncTests() { TestHost.Init(); }
+
+        static WTMachine LinkedClock(string ip, string serial, DateTime start, int records)
+        {
+            TestHost.WriteClock(ip, serial, Enumerable.Range(0, records)
+                .Select(i => $"{i % 7} 1 0 {start.AddMinutes(37 * i):yyyy-MM-dd HH:mm:ss} 0").ToArray());
+            var machine = new WTMachine(ip);
+            machine.Connect();
+            machine.LoadInfo();
+            machine.Disconnect();
+            machine.LinkedCompay = "demo";
+            machine.LinkedMachineID = 1;
+            lock (WTMManager.Lock) WTMManager.AddMachine(machine);
+            return machine;
+        }
+
+        static TaskInfoStatus StatusOf(string serial)
+        {
+            return TaskInfoManager.GetTaskInfos().Single(t => t.Tag == serial).Status;
+        }
+
+        [Fact]
+        public async Task Reloading_the_server_machines_links_the_clock_named_by_code_and_takes_its_schedules()
+        {
+            await KVCli.Login("demo", "admin", "secret");
+            TestHost.WriteClock("127.0.0.41", "SN-LINK");
+            TestHost.Get("/checkDevice?ip=127.0.0.41");
+            Assert.Contains("\"code\": \"SN-LINK\"", TestHost.Get("/linkMachine?id=2&code=SN-LINK&ver=1"));
+            var config = new Dictionary<string, object>
+            {
+                { "schedule", new object[] { new Dictionary<string, object> { { "type", "every_day" }, { "time", 3600000 }, { "id", "d1" } } } },
+            };
+            Assert.Contains("\"ver\": 2", TestHost.Get("/saveDeviceConfig?ident=2&ver=1&config=" + Uri.EscapeDataString(SharpCodec.Encode(config))));
+
+            Assert.Contains("\"name\": \"Kho hàng\"", TestHost.Get("/loadWTMachineDataList"));
+            WTMachine machine = WTMManager.GetMachine("SN-LINK");
+            Assert.Equal(("demo", 2, "Kho hàng", 2), (machine.LinkedCompay, machine.LinkedMachineID, machine.Name, machine.DBVer));
+            Assert.Equal("every_day 3600000 d1", string.Join(",", machine.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID)));
+            Assert.StartsWith("ok", TestHost.Get("/database_load?task=input_form_load_worktime_machines"));
+        }
+
+        [Fact]
+        public async Task A_sync_uploads_only_records_newer_than_the_last_in_batches_of_100_and_then_nothing()
+        {
+            await KVCli.Login("demo", "admin", "secret");
+            var start = new DateTime(2026, 11, 1, 7, 0, 0);
+            WTMachine machine = LinkedClock("127.0.0.42", "SN-SYNC", start, 260);
+            machine.LastRecordTime = start.AddMinutes(37 * 9);
+            int before = HrService.Server.ImportSizes("demo", 1).Length;
+
+            await WTMManager.SyncAttrLogsFromMachine(machine);
+            Assert.Equal(new[] { 100, 100, 50 }, HrService.Server.ImportSizes("demo", 1).Skip(before));
+            Assert.Equal(TaskInfoStatus.Completed, StatusOf("SN-SYNC"));
+            Assert.Equal(260, WTMManager.GetSynedAttRecordCount(machine));
+
+            await WTMManager.SyncAttrLogsFromMachine(machine);
+            Assert.Equal(before + 3, HrService.Server.ImportSizes("demo", 1).Length);
+        }
+
+        [Fact]
+        public async Task A_sync_of_an_unknown_or_unreadable_clock_fails()
+        {
+            Assert.StartsWith("throw", TestHost.Get("/triggerUploadAttLogs?ident=SN-NONE"));
+
+            WTMachine machine = LinkedClock("127.0.0.44", "SN-GONE", DateTime.Today, 3);
+            File.Delete(Path.Combine("devices", "127.0.0.44.txt"));
+            await WTMManager.SyncAttrLogsFromMachine(machine);
+            Assert.Equal(TaskInfoStatus.Failed, StatusOf("SN-GONE"));
+        }
+
+        [Fact]
+        public async Task The_timer_syncs_a_clock_whose_schedule_time_fell_in_the_last_tick()
+        {
+            await KVCli.Login("demo", "admin", "secret");
+            WTMachine machine = LinkedClock("127.0.0.43", "SN-TIMER", DateTime.Today.AddDays(-1), 5);
+            DateTime due = DateTime.Now.AddSeconds(-5);
+            machine.Schedules = new[] { new WTMSchedule("every_day", (long)(due - due.Date).TotalMilliseconds) };
+
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(WTMManager).GetField("prevTime", flags).SetValue(null, DateTime.Now.AddSeconds(-30));
+            typeof(WTMManager).GetMethod("TimerCallback", flags).Invoke(null, new object[] { null });
+            for (int i = 0; i < 100 && !TaskInfoManager.GetTaskInfos().Any(t => t.Tag == "SN-TIMER" && t.Status == TaskInfoStatus.Completed); i++)
+                await Task.Delay(100);
+            Assert.Equal(TaskInfoStatus.Completed, StatusOf("SN-TIMER"));
+        }
+    }
+}
