@@ -3,7 +3,8 @@
 # db/, devices/, localStorage.dat and log.html live. The HR service stand-in runs on
 # 127.0.0.1:$HR_PORT (default 8130) with the sample seed while the program runs, and the
 # program's ServiceUrl points at it; one already running there is used and left running, so
-# its sessions outlive the program. Without a DISPLAY the program runs under Xvfb.
+# its sessions outlive the program. Without a DISPLAY the program runs under Xvfb. Names
+# are looked up only on this machine (stubs/bin/localnet).
 set -e
 top=$(cd "$(dirname "$0")" && pwd)
 work=${1:-$top/run}
@@ -16,8 +17,6 @@ if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
   mono "$top/stubs/HrService/bin/Debug/net48/HrService.exe" "$port" "$top/stubs/HrService/seed.txt" &
   trap "kill $!" EXIT
 fi
-# Web requests to hosts off this machine (the avatar service) go to a closed local port.
-export http_proxy=http://127.0.0.1:9 https_proxy=http://127.0.0.1:9 no_proxy=127.0.0.1,localhost
 export MONO_IOMAP=all PATH="$top/stubs/bin:$PATH" LD_LIBRARY_PATH="$top/stubs/ole32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 cd "$work"
-if [ -n "$DISPLAY" ]; then mono "$bin/RenlaRel.exe"; else xvfb-run -a -s "-screen 0 1280x800x24" mono "$bin/RenlaRel.exe"; fi
+if [ -n "$DISPLAY" ]; then localnet mono "$bin/RenlaRel.exe"; else localnet xvfb-run -a -s "-screen 0 1280x800x24" mono "$bin/RenlaRel.exe"; fi
