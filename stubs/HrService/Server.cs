@@ -89,14 +89,9 @@ namespace HrService
             foreach (string pair in body.Split('&'))
             {
                 int eq = pair.IndexOf('=');
-                if (eq > 0) form[Unescape(pair.Substring(0, eq))] = Unescape(pair.Substring(eq + 1));
+                if (eq > 0) form[WebUtility.UrlDecode(pair.Substring(0, eq))] = WebUtility.UrlDecode(pair.Substring(eq + 1));
             }
             return form;
-        }
-
-        static string Unescape(string text)
-        {
-            return Uri.UnescapeDataString(text.Replace('+', ' '));
         }
 
         static string Answer(string path, NameValueCollection form)
