@@ -73,6 +73,14 @@ namespace RenlaRel
             response.AddHeader("Access-Control-Allow-Methods", "GET, POST, PUT, DELETE, OPTIONS");
             response.AddHeader("Access-Control-Allow-Headers", "Content-Type");
 
+            // Browsers mark what a page of another site asks for, a script tag included, as
+            // cross-site: such a page gets none of the replies below.
+            if (request.Headers["Sec-Fetch-Site"] == "cross-site")
+            {
+                response.StatusCode = 403;
+                response.Close();
+                return;
+            }
 
             try
             {
@@ -83,7 +91,7 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/ping"))
                 {
-                    HandlePing(request, response);
+                    await HandlePing(request, response);
                 }
                 else if (UrlCMP(lcPath, "/getLocalIpAddress"))
                 {
@@ -95,7 +103,7 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/discoverNetworkDevices"))
                 {
-                    HandleDiscoverNetworkDevices(request, response);
+                    await HandleDiscoverNetworkDevices(request, response);
                 }
                 else if (UrlCMP(lcPath, "/getAttLog"))
                 {
@@ -119,15 +127,15 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/saveDeviceConfig"))
                 {
-                    HandleSaveDeviceConfig(request, response);
+                    await HandleSaveDeviceConfig(request, response);
                 }
                 else if (UrlCMP(lcPath, "/openForm"))
                 {
-                    HandleOpenForm(request, response);
+                    await HandleOpenForm(request, response);
                 }
                 else if (UrlCMP(lcPath, "/database_load"))
                 {
-                    HandleDatabaseLoad(request, response);
+                    await HandleDatabaseLoad(request, response);
                 }
                 else if (UrlCMP(lcPath, "/getSavedDeviceList"))
                 {
@@ -139,11 +147,11 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/pingNetworkDevice"))
                 {
-                    HandlePingNetworkDevice(request, response);
+                    await HandlePingNetworkDevice(request, response);
                 }
                 else if (UrlCMP(lcPath, "/loadWTMachineDataList"))
                 {
-                    HandleLoadWTMachineDataList(request, response);
+                    await HandleLoadWTMachineDataList(request, response);
                 }
                 else if (UrlCMP(lcPath, "/getTaskInfoList"))
                 {
@@ -151,7 +159,7 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/triggerUploadAttLogs"))
                 {
-                    HandleTriggerUploadAttLogs(request, response);
+                    await HandleTriggerUploadAttLogs(request, response);
                 }
                 else if (UrlCMP(lcPath, "/getStartupStatus"))
                 {
@@ -175,7 +183,7 @@ namespace RenlaRel
                 }
                 else if (UrlCMP(lcPath, "/linkMachine"))
                 {
-                    HandleLinkMachine(request, response);
+                    await HandleLinkMachine(request, response);
                 }
                 else if (UrlCMP(lcPath, "/"))
                 {
@@ -183,7 +191,7 @@ namespace RenlaRel
                 }
                 else
                 {
-                    HandleNotFound(request, response);
+                    await HandleNotFound(request, response);
                 }
             }
             catch (Exception e) {
@@ -203,8 +211,9 @@ namespace RenlaRel
             {
                 filePath = "index.html";
             }
-            filePath = Path.Combine(httpdocDir, filePath);
-            return File.Exists(filePath);
+            filePath = Path.GetFullPath(Path.Combine(httpdocDir, filePath));
+            // Only files inside httpdoc are served.
+            return filePath.StartsWith(Path.GetFullPath(httpdocDir) + Path.DirectorySeparatorChar) && File.Exists(filePath);
         }
 
         private static async Task HandlePing(HttpListenerRequest request, HttpListenerResponse response)
@@ -253,7 +262,7 @@ namespace RenlaRel
         static async Task HandleNotFound(HttpListenerRequest request, HttpListenerResponse response)
         {
             string lcPath = request.Url.LocalPath;
-            string responseString = "<html><body>Invalid request: " + lcPath + "</body></html>";
+            string responseString = "<html><body>Invalid request: " + WebUtility.HtmlEncode(lcPath) + "</body></html>";
             byte[] buffer = Encoding.UTF8.GetBytes(responseString);
 
             response.ContentLength64 = buffer.Length;
@@ -609,7 +618,7 @@ namespace RenlaRel
             var configSt = request.QueryString["config"];
             var config = SharpCodec.Decode(configSt);
             var ver = 1;
-            int.TryParse(verSt, out ver);
+            if (!int.TryParse(verSt, out ver)) ver = 1;
 
             try
             {
@@ -640,7 +649,7 @@ namespace RenlaRel
             }
             catch (Exception ex)
             {
-                responseString = ex.Message + "\n" + ex.StackTrace + responseString;
+                responseString = "// " + JSCD.ToJS(ex.Message + "\n" + ex.StackTrace) + "\n" + responseString;
                 responseString += "\n";
                 responseString += "[]";
             }
@@ -661,7 +670,7 @@ namespace RenlaRel
             var responseString = "";
             var verSt = request.QueryString["ver"];
             var ver = 1;
-            int.TryParse(verSt, out ver);
+            if (!int.TryParse(verSt, out ver)) ver = 1;
             try
             {
                 var res = await KVCli.LinkMachine(id, code, ver);
@@ -686,7 +695,6 @@ namespace RenlaRel
             {
                 js = "module.exports = " + JSCD.ToJS(TaskInfoManager.GetTaskInfos());
             }
-            js = "module.exports = " + JSCD.ToJS(TaskInfoManager.GetTaskInfos());
             byte[] buffer = Encoding.UTF8.GetBytes(js);
             response.ContentType = "application/javascript";
             response.ContentLength64 = buffer.Length;
