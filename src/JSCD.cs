@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace RenlaRel
 {
@@ -94,12 +96,10 @@ namespace RenlaRel
                 return false;
             else if (text.StartsWith("\"") && text.EndsWith("\""))
             {
-                return text.Substring(1, text.Length - 2)
-                    .Replace("\\\"", "\"")
-                    .Replace("\\n", "\n")
-                    .Replace("\\r", "\r")
-                    .Replace("\\t", "\t")
-                    .Replace("\\\\", "\\");
+                // One pass over the escapes that ToJS(string) writes, so an escaped backslash
+                // followed by n, r or t stays a backslash and that letter.
+                return Regex.Replace(text.Substring(1, text.Length - 2), @"\\(.)", m =>
+                    m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
             }
             else if (text.StartsWith("new Date(") && text.EndsWith(")"))
             {
@@ -108,11 +108,11 @@ namespace RenlaRel
                 long millis = long.Parse(text.Substring(9, text.Length - 10));
                 return MillisToDateTime(millis);
             }
-            else if (text.Contains(".") || text.Contains("e"))
+            else if (text.Contains(".") || text.Contains("e") || text.Contains("E"))
             {
-                // Any text containing '.' or a lowercase 'e' goes to double.Parse, which throws if
-                // that text is not a number.
-                return double.Parse(text);
+                // Any text containing '.' or an 'e' goes to double.Parse, which throws if that text
+                // is not a number.
+                return double.Parse(text, CultureInfo.InvariantCulture);
             }
             else if (long.TryParse (text, out long value))
             {
@@ -407,7 +407,8 @@ namespace RenlaRel
         }
 
         /// <summary>
-        /// Types not listed here, such as double, fall through to ToString().
+        /// Types not listed here, such as double, fall through to ToString() in the invariant
+        /// culture, so a number always has a '.' for its decimal point.
         /// </summary>
         public static string ToJS(object b, int indent = 0)
         {
@@ -444,7 +445,7 @@ namespace RenlaRel
             else if (b is int)
                 return ToJS((long)((int)b), indent);
             else
-                return b.ToString();
+                return Convert.ToString(b, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

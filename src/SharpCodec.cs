@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -52,7 +53,7 @@ namespace RenlaRel
 
 		static public string EncodeContent( double number )
 		{
-			string numberText = number.ToString();
+			string numberText = number.ToString( CultureInfo.InvariantCulture );
 			return EncodeContent( numberText );
 		}
 
@@ -178,43 +179,43 @@ namespace RenlaRel
 		static public object Decode( string text, ref int offset )
 		{
 			if( text == null ) return null;
-			else if( text.Substring( offset, TYPE_NUMBER.Length ) == TYPE_NUMBER )
+			else if( string.CompareOrdinal( text, offset, TYPE_NUMBER, 0, TYPE_NUMBER.Length ) == 0 )
 			{
 				// The +1 skips the '#' after the tag.
 				offset += TYPE_NUMBER.Length + 1;
 				return DecodeNumberContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_STRING.Length ) == TYPE_STRING )
+			else if( string.CompareOrdinal( text, offset, TYPE_STRING, 0, TYPE_STRING.Length ) == 0 )
 			{
 				offset += TYPE_STRING.Length + 1;
 				return DecodeStringContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_BOOLEAN.Length ) == TYPE_BOOLEAN )
+			else if( string.CompareOrdinal( text, offset, TYPE_BOOLEAN, 0, TYPE_BOOLEAN.Length ) == 0 )
 			{
 				offset += TYPE_BOOLEAN.Length + 1;
 				return DecodeBooleanContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_DATE.Length + 1 ) == TYPE_DATE + "#" )
+			else if( string.CompareOrdinal( text, offset, TYPE_DATE + "#", 0, TYPE_DATE.Length + 1 ) == 0 )
 			{
 				offset += TYPE_DATE.Length + 1;
 				return DecodeDateContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_DATE2A.Length ) == TYPE_DATE2A )
+			else if( string.CompareOrdinal( text, offset, TYPE_DATE2A, 0, TYPE_DATE2A.Length ) == 0 )
 			{
 				offset += TYPE_DATE2A.Length + 1;
 				return DecodeDate2AContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_ARRAY.Length ) == TYPE_ARRAY )
+			else if( string.CompareOrdinal( text, offset, TYPE_ARRAY, 0, TYPE_ARRAY.Length ) == 0 )
 			{
 				offset += TYPE_ARRAY.Length + 1;
 				return DecodeArrayContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_OBJECT.Length ) == TYPE_OBJECT )
+			else if( string.CompareOrdinal( text, offset, TYPE_OBJECT, 0, TYPE_OBJECT.Length ) == 0 )
 			{
 				offset += TYPE_OBJECT.Length + 1;
 				return DecodeObjectContent( text, ref offset );
 			}
-			else if( text.Substring( offset, TYPE_NULL.Length ) == TYPE_NULL )
+			else if( string.CompareOrdinal( text, offset, TYPE_NULL, 0, TYPE_NULL.Length ) == 0 )
 			{
 				offset += TYPE_NULL.Length + 1;
 				return null;
@@ -224,16 +225,16 @@ namespace RenlaRel
 		}
 
 		/// <summary>
-		/// Numbers travel as string content. Text containing '.' is parsed as double, anything else
-		/// as long, narrowed to int when in range. A double whose text has no '.' (3.0 prints as
-		/// "3") therefore comes back as int.
+		/// Numbers travel as string content. Text containing '.' or an exponent 'E' is parsed as
+		/// double, anything else as long, narrowed to int when in range. A double whose text has
+		/// neither (3.0 prints as "3") therefore comes back as int.
 		/// </summary>
 		static public object DecodeNumberContent( string text, ref int offset )
 		{
 			string numberContent = DecodeStringContent( text, ref offset );
-			if( numberContent.Contains( "." ) )
+			if( numberContent.IndexOfAny( new[] { '.', 'e', 'E' } ) >= 0 )
 			{
-				return double.Parse( numberContent );
+				return double.Parse( numberContent, CultureInfo.InvariantCulture );
 			}
 			else
 			{
@@ -278,9 +279,9 @@ namespace RenlaRel
 		}
 
 		/// <summary>
-		/// Scans back from the end over digits, '+' and '-'. That trailing run is the zone suffix
-		/// written by EncodeContent(DateTime), and only the part before it is Base64-decoded to
-		/// milliseconds.
+		/// Scans back from the end over digits and then one '+' or '-'. That trailing run is the
+		/// zone suffix written by EncodeContent(DateTime), and only the part before it is
+		/// Base64-decoded to milliseconds.
 		/// </summary>
 		static public DateTime DecodeDate2AContent( string text, ref int offset )
 		{
@@ -292,7 +293,8 @@ namespace RenlaRel
 			offset += length;
 
 			int i = length;
-			while( i > 0 && ( char.IsDigit( base64WithTZ[i - 1] ) || base64WithTZ[i - 1] == '+' || base64WithTZ[i - 1] == '-' ) ) i--;
+			while( i > 0 && char.IsDigit( base64WithTZ[i - 1] ) ) i--;
+			if( i > 0 && ( base64WithTZ[i - 1] == '+' || base64WithTZ[i - 1] == '-' ) ) i--;
 
 			string timeZoneText = base64WithTZ.Substring( i );
 			int timeZone = int.Parse( timeZoneText );
@@ -525,7 +527,7 @@ namespace RenlaRel
 
 			if( o == null )
 			{
-				Console.WriteLine( "null" );
+				Console.Write( "null" );
 			}
 			else if( o is Dictionary<string, object> )
 			{
