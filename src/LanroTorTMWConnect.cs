@@ -61,16 +61,15 @@ namespace RenlaRel
       
         private void LanroTorTMWConnect_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Closing the window only hides it to the tray; only Exit and login cancel set
-            // isClosing so the app really quits.
-            if (isClosing) return;
+            // Closing the window by the user only hides it to the tray; Exit and login cancel set
+            // isClosing so the app really quits, and a shutdown or log-off closes it as well.
+            if (isClosing || e.CloseReason != CloseReason.UserClosing) return;
 
             e.Cancel = true;
             this.Hide();
 
-            // This assumes the tray icon exists, which is only true after login has completed
-            // once.
-            trayIcon.ShowBalloonTip(1000, "RenlaRel", "The application is still running in the background.", ToolTipIcon.Info);
+            // The tray icon exists only after login has completed once.
+            trayIcon?.ShowBalloonTip(1000, "RenlaRel", "The application is still running in the background.", ToolTipIcon.Info);
         }
 
         public void RequestShow()

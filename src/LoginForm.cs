@@ -92,6 +92,11 @@ namespace RenlaRel
                     bool watRecSess = await KVCli.SaveSession(session);
                     if (watRecSess)
                         complete = await KVCli.LoadDBConfiguation();                    
+                    if (!complete)
+                    {
+                        error_message_lb.ForeColor = Color.Red;
+                        error_message_lb.Text = "Đăng nhập thất bại";
+                    }
                 } 
                 else
                 {                                        
@@ -132,7 +137,8 @@ namespace RenlaRel
 
         private void password_input_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Enter)
+            // Enter submits like the button, so not while a login is running.
+            if (e.KeyCode == Keys.Enter && loginState != LG_STATE_PROCESSING)
             {
                 Submit();
             }

@@ -35,7 +35,6 @@ namespace RenlaRel
                 // Invoke on its own UI thread.
                 this.mainForm.Invoke(new Action(() =>
                 {
-                    MessageBox.Show("WndProc");
                     this.mainForm.Show();
                     mainForm.WindowState = FormWindowState.Normal;
                     ShowWindow(mainForm.Handle, SW_RESTORE);

@@ -92,7 +92,7 @@ namespace RenlaRel
             StartPosition = FormStartPosition.Manual;
             // Places the popup 10 px in from the right and bottom edges of the primary screen's
             // working area.
-            Location = new Point(Screen.PrimaryScreen.WorkingArea.Width - Width - 10, Screen.PrimaryScreen.WorkingArea.Height - Height - 10);            
+            Location = new Point(Screen.PrimaryScreen.WorkingArea.Right - Width - 10, Screen.PrimaryScreen.WorkingArea.Bottom - Height - 10);            
         }
 
         private void close_btn_Click(object sender, EventArgs e)

@@ -28,16 +28,27 @@ namespace RenlaRel
 
 		async Task InitAll()
 		{
-			// Both stores are set up before StartLogin asks KVCli for the saved configuration.
-			this.Invoke((MethodInvoker)delegate () { action_lb.Text = "Khởi tạo cơ sở dữ liệu ..."; });
-			// Khoi tao db
-			KVCli.Initialize();
+			try
+			{
+				// Both stores are set up before StartLogin asks KVCli for the saved configuration.
+				this.Invoke((MethodInvoker)delegate () { action_lb.Text = "Khởi tạo cơ sở dữ liệu ..."; });
+				// Khoi tao db
+				KVCli.Initialize();
 
-			WTMManager.InitDataBase();
+				WTMManager.InitDataBase();
 
-			this.Invoke((MethodInvoker)delegate () { action_lb.Text = "Đang đăng nhập ..."; });
+				this.Invoke((MethodInvoker)delegate () { action_lb.Text = "Đang đăng nhập ..."; });
 
-			await StartLogin();
+				await StartLogin();
+			}
+			catch( Exception ex )
+			{
+				// A set-up or a configuration load that fails, such as with no network, is logged
+				// and the user is asked to log in, as when no saved session is found.
+				Logger.LogError( ex.Message + "\n" + ex.StackTrace );
+				Close();
+				MainForm.OpenLoginForm();
+			}
 
 			// Started after the login branch has run, whatever its result.
 			WebConnectorServer.Start();
@@ -90,7 +101,7 @@ namespace RenlaRel
 			taskInfo.Status = status;
 
 			// Registered at once; it stays listed until removed by tag, by name or through Remove.
-			taskInfos.Add( taskInfo );
+			lock( Lock ) taskInfos.Add( taskInfo );
 
 			return taskInfo;
 		}
@@ -99,13 +110,15 @@ namespace RenlaRel
 		{
 			// FindAll copies the matches first, so Remove never changes the list being enumerated.
 			// Every matching entry is removed.
-			List<TaskInfo> foundItems = taskInfos.FindAll( ( x ) => x.Tag == tag );
+			List<TaskInfo> foundItems;
+			lock( Lock ) foundItems = taskInfos.FindAll( ( x ) => x.Tag == tag );
 			foreach( TaskInfo taskInfo in foundItems )
 				Remove( taskInfo );
 		}
 		public static void RemoveTaskInfoByName( string name )
 		{
-			List<TaskInfo> foundItems = taskInfos.FindAll( ( x ) => x.Name == name );
+			List<TaskInfo> foundItems;
+			lock( Lock ) foundItems = taskInfos.FindAll( ( x ) => x.Name == name );
 			foreach( TaskInfo taskInfo in foundItems )
 				Remove( taskInfo );
 		}
