@@ -38,14 +38,15 @@ namespace RenlaRel
                             string value = reader.ReadBoolean() ? reader.ReadString() : null;
                             loaded[key] = value;
                         }
-                        // Assigned only after every entry is read, so a truncated or unreadable
-                        // file leaves no partial data and an empty dictionary is used instead.
+                        // Assigned only after every entry is read, so a truncated or damaged file
+                        // leaves no partial data and an empty dictionary is used instead.
                         data = loaded;
                     }
                 }
-            } catch (System.Exception)
+            } catch (System.Exception ex) when (ex is EndOfStreamException || !(ex is IOException || ex is UnauthorizedAccessException))
             {
-
+                // A file that can't be opened or read, such as one locked by another program, is
+                // not taken for empty: the error is passed on, so no Commit overwrites it.
             }            
             if (data == null) data = new Dictionary<string, string>();
             changed = false;

@@ -127,7 +127,7 @@ namespace RenlaRel
             };
 
             // Create an HttpClient object
-            using (HttpClient client = new HttpClient())
+            using (HttpClient client = new HttpClient(handler))
             {
                 // Add the credentials to the form data
                 formData.Add("userToken", "hr_" + UserToken);
@@ -332,7 +332,7 @@ namespace RenlaRel
             }
             else
             {
-                Logger.LogError("response");
+                Logger.LogError(response);
                 throw new Exception(response);
             }
             // A successful login with no "session" key returns null instead of throwing.

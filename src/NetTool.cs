@@ -26,9 +26,9 @@ namespace RenlaRel
                         if (ipAddress.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(ipAddress.Address))
                         {
                             var intfIP = ipAddress.Address.ToString();
-                            // Add throws if one interface has more than one IPv4 address, since
-                            // the interface name is the key.
-                            ipAddresses.Add(intfName, intfIP);
+                            // The interface name is the key, so an interface with more than one
+                            // IPv4 address is listed with its first.
+                            if (!ipAddresses.ContainsKey(intfName)) ipAddresses.Add(intfName, intfIP);
                         }
                     }
                 }
@@ -39,10 +39,11 @@ namespace RenlaRel
         
         static public async Task<bool> Ping(string ip, int timeout=8000)
         {
-            Ping ping = new Ping();
-            
-            PingReply reply = await ping.SendPingAsync(ip, timeout);
-            return reply.Status == IPStatus.Success;
+            using (Ping ping = new Ping())
+            {
+                PingReply reply = await ping.SendPingAsync(ip, timeout);
+                return reply.Status == IPStatus.Success;
+            }
         }
 
         static public async Task<List<string>> DiscoverNetworkDevices(string networkIP="192.168.1.1", int startRange=2, int endRange=254)

@@ -106,10 +106,10 @@ namespace RenlaRel
                         machine = GetMachineByLinked(compayCode, (int)machineData["id"]);
 
                         if (machine != null) {
-                            // The unlink only happens when the linked machine's serial number
-                            // matches "code". The file is written only if the machine already has
+                            // The unlink only happens when the linked machine is not the one that
+                            // "code" names. The file is written only if the machine already has
                             // a saved config file, so no new file gets created here.
-                            if (machine.SerialNumber == (string)machineData["code"]) {
+                            if (machine != GetMachine((string)machineData["code"])) {
                                 machine.LinkedCompay = "";
                                 machine.LinkedMachineID = 0;
                                 machine.Schedules = null;
@@ -454,13 +454,13 @@ namespace RenlaRel
                         try
                         {
                             // If the stored file is corrupt, reading it throws. The error is
-                            // logged and the merge goes ahead with only the device logs, so stored
-                            // records can be lost.
+                            // logged and passed on, and the stored file is left as it is.
                             dbLogs = AttLog.FromStreamReader(streamReader);
                         }
                         catch (Exception ex)
                         {
                             Logger.LogError(ex.Message + "\n" + ex.StackTrace);
+                            throw;
                         }
                     }
                 }
@@ -569,15 +569,6 @@ namespace RenlaRel
                 if(it.VerifyTime > maxDate) maxDate = it.VerifyTime;
             }
 
-            // LastRecordTime is moved forward and saved before any upload. If an upload then
-            // fails, those records are not sent again on the next sync.
-            if (maxDate > minDate)
-            {
-                machine.LastRecordTime = maxDate;
-                WTMManager.Save(machine);
-            }
-
-
             List<Dictionary<string, object>> uploadList = new List<Dictionary<string, object>>();
             foreach (var it in filteredList)
             {
@@ -597,14 +588,18 @@ namespace RenlaRel
                         await KVCli.UploadAttendanceRecords(machine.LinkedMachineID, uploadList.GetRange(i, Math.Min(100, uploadList.Count - i)).ToArray());
                         ProcessBalloonTip.ShowTip(null, $"Tải lên máy chủ ({i + Math.Min(100, uploadList.Count-i)}/{uploadList.Count})", -1);
                     }
+                    // LastRecordTime is moved forward and saved only once every batch is uploaded.
+                    // If an upload fails, those records are sent again on the next sync.
+                    if (maxDate > minDate)
+                    {
+                        machine.LastRecordTime = maxDate;
+                        WTMManager.Save(machine);
+                    }
                 }
                 catch (Exception ex)
                 {
                     Logger.LogError(ex);
                 }
-                // This sets LastRecordTime to the last filtered record, which is the newest one
-                // because the list is sorted. The value is not saved here.
-                machine.LastRecordTime = filteredList[filteredList.Count - 1].VerifyTime;
             } else
             {
                 ProcessBalloonTip.ShowTip(null, "Không có dữ liệu mới!", -1);

@@ -592,11 +592,10 @@ namespace RenlaRel
             {
                 try
                 {
-                    // Time is unboxed as int here, while Write stores it as long and
-                    // WTMSchedule.Read unboxes long; a boxed value only unboxes to its exact type,
-                    // so a mismatch throws and that schedule is logged and skipped rather than
+                    // Time is stored as long and read back as int or long, whichever fits; a
+                    // schedule that still cannot be read is logged and skipped rather than
                     // failing the whole array.
-                    sc = new WTMSchedule((string)data[String.Format("Schedules[{0}].Type", i)], (int)(data[String.Format("Schedules[{0}].Time", i)]));
+                    sc = new WTMSchedule((string)data[String.Format("Schedules[{0}].Type", i)], Convert.ToInt64(data[String.Format("Schedules[{0}].Time", i)]));
                     if (data.ContainsKey(String.Format("Schedules[{0}].ID", i)) && data[String.Format("Schedules[{0}].ID", i)] is string)
                     {
                         sc.ID = (string)data[String.Format("Schedules[{0}].ID", i)];
