@@ -46,5 +46,47 @@ namespace RenlaRel.Tests
                 Assert.True(form.Visible);
             }
         }
+
+        static void Raise(Control control, string onEvent, EventArgs e)
+        {
+            control.GetType().GetMethod(onEvent, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
+        }
+
+        [Fact]
+        public void Enter_while_a_login_runs_starts_no_other()
+        {
+            using (var form = new LoginForm(null))
+            {
+                form.Show();
+                Field<TextBox>(form, "code_input").Text = "demo";
+                Field<TextBox>(form, "username_input").Text = "admin";
+                Field<TextBox>(form, "password_input").Text = "secret";
+                Raise(Field<TextBox>(form, "password_input"), "OnKeyDown", new KeyEventArgs(Keys.Enter));
+                Field<TextBox>(form, "code_input").Text = "";
+                Raise(Field<TextBox>(form, "password_input"), "OnKeyDown", new KeyEventArgs(Keys.Enter));
+                Assert.Equal("Đang đăng nhập ...", Field<Label>(form, "error_message_lb").Text);
+            }
+        }
+
+        [Fact]
+        public void The_main_window_hides_when_the_user_closes_it_and_closes_for_a_shutdown_before_login()
+        {
+            var form = new LanroTorTMWConnect();
+            try
+            {
+                var byUser = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                Raise(form, "OnFormClosing", byUser);
+                Assert.True(byUser.Cancel);
+                var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                Raise(form, "OnFormClosing", shutdown);
+                Assert.False(shutdown.Cancel);
+            }
+            finally
+            {
+                LanroTorTMWConnect.instance = null;
+                WebConnectorServer.mainForm = null;
+                form.Dispose();
+            }
+        }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace RenlaRel.Tests
@@ -21,8 +23,27 @@ namespace RenlaRel.Tests
             Assert.Equal(0, schedule["time"]);
             Assert.Equal(sample, SharpCodec.Encode(decoded));
 
-            var date = new DateTime(2026, 12, 1, 7, 58, 12);
-            Assert.Equal(date, ((object[])SharpCodec.Decode(SharpCodec.Encode(new object[] { date })))[0]);
+            // A date before 2001 has unpadded Base64 that may end in a digit; a final null is short.
+            var values = new object[] { new DateTime(2026, 12, 1, 7, 58, 12), new DateTime(1999, 5, 6, 7, 8, 9, 999), null };
+            Assert.Equal(values, (object[])SharpCodec.Decode(SharpCodec.Encode(values)));
+        }
+
+        [Fact]
+        public void Doubles_read_back_from_both_encoders_under_a_comma_culture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("vi-VN");
+            try
+            {
+                var numbers = new object[] { 1.5, 1e20 };
+                Assert.Equal(numbers, (object[])SharpCodec.Decode(SharpCodec.Encode(numbers)));
+                var read = JSCD.FromAssignExpressionScript(JSCD.ToAssignExpressionScript(new Dictionary<string, object> { { "half", 1.5 }, { "large", 1e20 } }));
+                Assert.Equal(numbers, new[] { read["half"], read["large"] });
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -33,17 +54,17 @@ namespace RenlaRel.Tests
             Assert.True(machine.Connect());
             machine.LoadInfo();
             machine.Disconnect();
-            machine.Name = "Kho";
+            machine.Name = @"Kho C:\new";
             machine.LinkedCompay = "demo";
             machine.LinkedMachineID = 7;
             machine.LastRecordTime = new DateTime(2026, 3, 4, 5, 6, 7);
-            machine.Schedules = new[] { new WTMSchedule("every_week", 90000000, "w1"), new WTMSchedule("every_day", 3600000, "d1") };
+            machine.Schedules = new[] { new WTMSchedule("every_week", 90000000, "w1"), new WTMSchedule("every_month", 2419200000, "m1") };
             WTMManager.Save(machine);
 
             var read = WTMachine.Read(JSCD.FromAssignExpressionScript(File.ReadAllText(WTMManager.FileConfigOf("SN-SAVE"))));
-            Assert.Equal(("127.0.0.21", "SN-SAVE", "K40", "Kho", "demo", 7), (read.IP, read.SerialNumber, read.DeviceName, read.Name, read.LinkedCompay, read.LinkedMachineID));
+            Assert.Equal(("127.0.0.21", "SN-SAVE", "K40", @"Kho C:\new", "demo", 7), (read.IP, read.SerialNumber, read.DeviceName, read.Name, read.LinkedCompay, read.LinkedMachineID));
             Assert.Equal(machine.LastRecordTime, read.LastRecordTime);
-            Assert.Equal(new[] { "every_week 90000000 w1", "every_day 3600000 d1" }, read.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID));
+            Assert.Equal(new[] { "every_week 90000000 w1", "every_month 2419200000 m1" }, read.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID));
         }
 
         [Fact]
@@ -70,6 +91,11 @@ namespace RenlaRel.Tests
             using (var reader = new StreamReader(WTMManager.FileAttLogOf(machine)))
                 Assert.Equal(expected, AttLog.FromStreamReader(reader).Select(text));
             Assert.Equal(5, WTMManager.GetSynedAttRecordCount(machine));
+
+            // A damaged stored file is left as it is.
+            File.WriteAllText(WTMManager.FileAttLogOf(machine), "damaged");
+            Assert.ThrowsAny<Exception>(() => WTMManager.SyncAttLogsToFile(machine, new[] { new AttLog("4", 1, 0, day, 0) }));
+            Assert.Equal("damaged", File.ReadAllText(WTMManager.FileAttLogOf(machine)));
         }
 
         [Fact]
@@ -91,6 +117,11 @@ namespace RenlaRel.Tests
             var reopened = new DictionaryStorage("localStorage.dat");
             Assert.Equal("giá trị", reopened.GetItem("storage_test"));
             Assert.Null(reopened.GetItem("missing_key"));
+
+            // A file that another program holds open is not taken for an empty one.
+            using (File.Open("localStorage.dat", FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Throws<IOException>(() => new DictionaryStorage("localStorage.dat"));
+            Assert.Equal("giá trị", new DictionaryStorage("localStorage.dat").GetItem("storage_test"));
         }
     }
 }

@@ -35,6 +35,8 @@ namespace RenlaRel.Tests
         public async Task Reloading_the_server_machines_links_the_clock_named_by_code_and_takes_its_schedules()
         {
             await KVCli.Login("demo", "admin", "secret");
+            WTMachine stale = LinkedClock("127.0.0.40", "SN-STALE", DateTime.Today, 1);
+            stale.LinkedMachineID = 2;
             TestHost.WriteClock("127.0.0.41", "SN-LINK");
             TestHost.Get("/checkDevice?ip=127.0.0.41");
             Assert.Contains("\"code\": \"SN-LINK\"", TestHost.Get("/linkMachine?id=2&code=SN-LINK&ver=1"));
@@ -47,6 +49,7 @@ namespace RenlaRel.Tests
             Assert.Contains("\"name\": \"Kho hàng\"", TestHost.Get("/loadWTMachineDataList"));
             WTMachine machine = WTMManager.GetMachine("SN-LINK");
             Assert.Equal(("demo", 2, "Kho hàng", 2), (machine.LinkedCompay, machine.LinkedMachineID, machine.Name, machine.DBVer));
+            Assert.Equal(("", 0), (stale.LinkedCompay, stale.LinkedMachineID));
             Assert.Equal("every_day 3600000 d1", string.Join(",", machine.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID)));
             Assert.StartsWith("ok", TestHost.Get("/database_load?task=input_form_load_worktime_machines"));
         }
@@ -70,14 +73,21 @@ namespace RenlaRel.Tests
         }
 
         [Fact]
-        public async Task A_sync_of_an_unknown_or_unreadable_clock_fails()
+        public async Task A_sync_of_an_unknown_unreadable_or_refused_clock_fails()
         {
+            await KVCli.Login("demo", "admin", "secret");
             Assert.StartsWith("throw", TestHost.Get("/triggerUploadAttLogs?ident=SN-NONE"));
 
             WTMachine machine = LinkedClock("127.0.0.44", "SN-GONE", DateTime.Today, 3);
             File.Delete(Path.Combine("devices", "127.0.0.44.txt"));
             await WTMManager.SyncAttrLogsFromMachine(machine);
             Assert.Equal(TaskInfoStatus.Failed, StatusOf("SN-GONE"));
+
+            // The server knows no machine 99, so its records are sent again next time.
+            WTMachine refused = LinkedClock("127.0.0.45", "SN-REFUSED", DateTime.Today, 3);
+            refused.LinkedMachineID = 99;
+            await WTMManager.SyncAttrLogsFromMachine(refused);
+            Assert.Equal(default(DateTime), refused.LastRecordTime);
         }
 
         [Fact]

@@ -16,13 +16,16 @@ namespace RenlaRel.Tests
         {
             Assert.Contains("/getSavedDeviceList", Get("/"));
             Assert.Contains("Invalid request: /nothing", Get("/nothing"));
+            Assert.Contains("Invalid request: /no&lt;b&gt;thing", Get("/no<b>thing"));
         }
 
         [Fact]
-        public void Loopback_clocks_answer_ping_and_a_scan()
+        public void Loopback_clocks_answer_ping_and_a_scan_and_an_unknown_host_an_error()
         {
             Assert.Equal("module.exports = true", Get("/pingNetworkDevice?ip=127.0.0.34"));
             Assert.Contains("\"127.0.0.254\"", Get("/discoverNetworkDevices?ip=127.0.0.1"));
+            var error = Assert.Throws<AggregateException>(() => Get("/pingNetworkDevice?ip=nohost"));
+            Assert.Contains("500", error.InnerException.Message);
         }
 
         [Fact]
