@@ -58,7 +58,8 @@ namespace RenlaRel.Tests
             using (var form = new LoginForm(null))
             {
                 form.Show();
-                Field<TextBox>(form, "code_input").Text = "demo";
+                // An unknown code, so the login that runs on saves no session for the other tests.
+                Field<TextBox>(form, "code_input").Text = "nocode";
                 Field<TextBox>(form, "username_input").Text = "admin";
                 Field<TextBox>(form, "password_input").Text = "secret";
                 Raise(Field<TextBox>(form, "password_input"), "OnKeyDown", new KeyEventArgs(Keys.Enter));
