@@ -218,10 +218,10 @@ namespace RenlaRel
             if (deviceInfo == null) return "null";
             return deviceInfo.ToJS(indent);
         }
-        public static string ToJS (WTMachine machine, int ident = 0)
+        public static string ToJS (WTMachine machine, int indent = 0)
         {
             if (machine == null) return "null";
-            string indentString = string.Join("", Enumerable.Repeat("  ", ident));
+            string indentString = string.Join("", Enumerable.Repeat("  ", indent));
             string text = "{\n";
             text += indentString + "  ip: " + ToJS(machine.IP) + ",\n";
             text += indentString + "  serialNumber: " + ToJS(machine.SerialNumber) + ",\n";
@@ -231,7 +231,7 @@ namespace RenlaRel
             text += indentString + "  deviceName: " + ToJS(machine.DeviceName) + ",\n";
             text += indentString + "  manufacturer: " + ToJS(machine.Manufacturer) + ",\n";
             text += indentString + "  manufacturingTime: " + ToJS(machine.ManufacturingTime) + ",\n";
-            text += indentString + "  linkedCompay: " + ToJS(machine.LinkedCompay) + ",\n";
+            text += indentString + "  linkedCompay: " + ToJS(machine.LinkedCompany) + ",\n";
             text += indentString + "  linkedMachineID: " + ToJS(machine.LinkedMachineID) + "\n";
             text += indentString + "}";
             return text;

@@ -234,16 +234,16 @@ namespace RenlaRel
         }
        
 
-        public static async Task<bool> LoadDBConfiguation()
+        public static async Task<bool> LoadDBConfiguration()
         {
             if (Company == null) return false;
 
             // Example: UTC+7 gives 420, which the server gets as "timezone_offset".
-            int timeZomeOffset =(int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
+            int timeZoneOffset =(int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
           
             Dictionary<string, string> formData = new Dictionary<string, string>
             {
-                 {"timezone_offset",timeZomeOffset.ToString()}
+                 {"timezone_offset",timeZoneOffset.ToString()}
                               
             };
 

@@ -81,7 +81,7 @@ namespace RenlaRel
             error_message_lb.ForeColor = Color.Blue;
             login_btn.Enabled = false;
             loginState = LG_STATE_PROCESSING;
-            // Stays false unless Login, SaveSession and LoadDBConfiguation all succeed. Every
+            // Stays false unless Login, SaveSession and LoadDBConfiguration all succeed. Every
             // other path ends in FAIL with the button enabled again.
             bool complete = false;
             try
@@ -91,7 +91,7 @@ namespace RenlaRel
                 {
                     bool watRecSess = await KVCli.SaveSession(session);
                     if (watRecSess)
-                        complete = await KVCli.LoadDBConfiguation();                    
+                        complete = await KVCli.LoadDBConfiguration();                    
                     if (!complete)
                     {
                         error_message_lb.ForeColor = Color.Red;

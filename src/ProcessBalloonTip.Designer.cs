@@ -88,7 +88,7 @@ namespace RenlaRel
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "Notification";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.ProcessBallonTip_Load);
+            this.Load += new System.EventHandler(this.ProcessBalloonTip_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

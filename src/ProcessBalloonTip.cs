@@ -87,7 +87,7 @@ namespace RenlaRel
             InitializeComponent();
         }
 
-        private void ProcessBallonTip_Load(object sender, EventArgs e)
+        private void ProcessBalloonTip_Load(object sender, EventArgs e)
         {
             StartPosition = FormStartPosition.Manual;
             // Places the popup 10 px in from the right and bottom edges of the primary screen's

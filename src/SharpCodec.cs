@@ -25,7 +25,7 @@ namespace RenlaRel
 		public const string TYPE_UNDEFINED = "null";
 
 
-		static int readNumebr( string text, ref int offset )
+		static int readNumber( string text, ref int offset )
 		{
 			int i = offset;
 			while( i < text.Length && ( char.IsDigit( text[i] ) || text[i] == '+' || text[i] == '-' )) i++;
@@ -248,10 +248,10 @@ namespace RenlaRel
 		{
 			// The length runs from offset up to the next '#', and exactly that many Base64
 			// characters are taken after it.
-			string lenghtText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
-			offset += lenghtText.Length + 1;
+			string lengthText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
+			offset += lengthText.Length + 1;
 
-			int length = int.Parse( lenghtText );
+			int length = int.Parse( lengthText );
 			string base64 = text.Substring( offset, length );
 			offset += length;
 
@@ -285,10 +285,10 @@ namespace RenlaRel
 		/// </summary>
 		static public DateTime DecodeDate2AContent( string text, ref int offset )
 		{
-			string lenghtText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
-			offset += lenghtText.Length + 1;
+			string lengthText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
+			offset += lengthText.Length + 1;
 
-			int length = int.Parse( lenghtText );
+			int length = int.Parse( lengthText );
 			string base64WithTZ = text.Substring( offset, length );
 			offset += length;
 
@@ -318,14 +318,14 @@ namespace RenlaRel
 		static public object[] DecodeArrayContent( string text, ref int offset )
 		{
 			List<object> result = new List<object>();
-			string lenghtText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
-			offset += lenghtText.Length;
-			int arrayLength = int.Parse( lenghtText );
+			string lengthText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
+			offset += lengthText.Length;
+			int arrayLength = int.Parse( lengthText );
 
 			while( arrayLength > 0 )
 			{
 				offset += 1; // The '#'
-				lenghtText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
+				lengthText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
 				// The item's length prefix is only skipped: offset moves past the next '#', and
 				// Decode itself finds where the item ends.
 				offset = text.IndexOf( '#', offset ) + 1;
@@ -339,9 +339,9 @@ namespace RenlaRel
 		static public Dictionary<string, object> DecodeObjectContent( string text, ref int offset )
 		{
 			Dictionary<string, object> result = new Dictionary<string, object>();
-			string lenghtText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
-			offset += lenghtText.Length;
-			int objectLength = int.Parse( lenghtText );
+			string lengthText = text.Substring( offset, text.IndexOf( "#", offset ) - offset );
+			offset += lengthText.Length;
+			int objectLength = int.Parse( lengthText );
 
 			offset += 1; // The '#'
 
@@ -427,10 +427,10 @@ namespace RenlaRel
 		/// Builds a JSON-like view in which keys are not quoted, only double quotes are escaped
 		/// inside strings, and each nesting level indents two more spaces.
 		/// </summary>
-		static public string viewify( object o, int ident = 0 )
+		static public string viewify( object o, int indent = 0 )
 		{
 			string ret = "";
-			string spaceText = string.Concat( Enumerable.Repeat( "  ", ident ) );
+			string spaceText = string.Concat( Enumerable.Repeat( "  ", indent ) );
 
 			if( o == null )
 			{
@@ -451,7 +451,7 @@ namespace RenlaRel
 						key = obj.Keys.ElementAt( i );
 						ret += spaceText + "  " + key + ": ";
 
-						ret += viewify( obj[key], ident + 1 );
+						ret += viewify( obj[key], indent + 1 );
 
 						if( i < obj.Keys.Count - 1 )
 						{
@@ -481,7 +481,7 @@ namespace RenlaRel
 					for( int i = 0; i < arr.Length; i++ )
 					{
 						ret += spaceText + "  ";
-						ret += viewify( arr[i], ident + 1 );
+						ret += viewify( arr[i], indent + 1 );
 
 						if( i < arr.Length - 1 )
 						{
@@ -521,9 +521,9 @@ namespace RenlaRel
 		/// <summary>
 		/// Console counterpart of viewify with the same layout.
 		/// </summary>
-		static public void printObject( object o, int ident = 0 )
+		static public void printObject( object o, int indent = 0 )
 		{
-			string spaceText = string.Concat( Enumerable.Repeat( "  ", ident ) );
+			string spaceText = string.Concat( Enumerable.Repeat( "  ", indent ) );
 
 			if( o == null )
 			{
@@ -543,7 +543,7 @@ namespace RenlaRel
 					{
 						key = obj.Keys.ElementAt( i );
 						Console.Write( spaceText + "  " + key + ": " );
-						printObject( obj[key], ident + 1 );
+						printObject( obj[key], indent + 1 );
 						if( i < obj.Keys.Count - 1 )
 						{
 							Console.WriteLine( "," );
@@ -571,7 +571,7 @@ namespace RenlaRel
 					for( int i = 0; i < arr.Length; i ++ )
 					{
 						Console.Write( spaceText + "  " );
-						printObject( arr[i], ident + 1 );
+						printObject( arr[i], indent + 1 );
 						if( i < arr.Length - 1 )
 						{
 							Console.WriteLine( "," );

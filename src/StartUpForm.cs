@@ -57,7 +57,7 @@ namespace RenlaRel
 		private async Task StartLogin()
 		{
 			Logger.Log( "Start login:" );
-			bool dbConfig = await KVCli.LoadDBConfiguation();
+			bool dbConfig = await KVCli.LoadDBConfiguration();
 
 			Logger.Log( "DB Config: " + (dbConfig).ToString() );
 

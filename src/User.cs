@@ -20,7 +20,7 @@ namespace RenlaRel
             Language = (string)data["language"];
             Avatar = (string)data["avatar"];
             // Every key must be present with the right type, or the cast throws;
-            // LoadDBConfiguation catches and logs that.
+            // LoadDBConfiguration catches and logs that.
             Privilege = (int)data["privilege"];
         }
 

@@ -116,12 +116,12 @@ namespace RenlaRel
 			return dt.AddYears(1);
 		}
 
-		public static DateTime PrevQuater(DateTime dt)
+		public static DateTime PrevQuarter(DateTime dt)
 		{
 			return dt.AddMonths(-3);
 		}
 
-		public static DateTime NextQuater(DateTime dt)
+		public static DateTime NextQuarter(DateTime dt)
 		{
 			return dt.AddMonths(3);
 		}

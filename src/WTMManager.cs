@@ -94,7 +94,7 @@ namespace RenlaRel
                 var machineDataArr = (object[])data;
                 
                 WTMachine machine = null;
-                string compayCode = KVCli.Company.Code;
+                string companyCode = KVCli.Company.Code;
                 lock (Lock)
                 {
                     foreach (var it in machineDataArr)
@@ -103,14 +103,14 @@ namespace RenlaRel
                         // If some other local machine is already linked to this server id, that
                         // link is cleared first. Otherwise two clocks could end up with the same
                         // company and id.
-                        machine = GetMachineByLinked(compayCode, (int)machineData["id"]);
+                        machine = GetMachineByLinked(companyCode, (int)machineData["id"]);
 
                         if (machine != null) {
                             // The unlink only happens when the linked machine is not the one that
                             // "code" names. The file is written only if the machine already has
                             // a saved config file, so no new file gets created here.
                             if (machine != GetMachine((string)machineData["code"])) {
-                                machine.LinkedCompay = "";
+                                machine.LinkedCompany = "";
                                 machine.LinkedMachineID = 0;
                                 machine.Schedules = null;
                                 if (IsSavedMachine(machine)) {
@@ -124,9 +124,9 @@ namespace RenlaRel
                             // Name, schedules and last record time are taken from the server only
                             // when the link or the version "ver" has changed. Otherwise local
                             // values are kept.
-                            if(machine.LinkedCompay != compayCode || machine.LinkedMachineID != (int)machineData["id"] || machine.DBVer != (int)machineData["ver"])
+                            if(machine.LinkedCompany != companyCode || machine.LinkedMachineID != (int)machineData["id"] || machine.DBVer != (int)machineData["ver"])
                             {
-                                machine.LinkedCompay = compayCode;
+                                machine.LinkedCompany = companyCode;
                                 machine.LinkedMachineID = (int)machineData["id"];
                                 List< WTMSchedule>  scheduleList = new List<WTMSchedule>();
                                 if (machineData.TryGetValue("name", out temp))
@@ -271,7 +271,7 @@ namespace RenlaRel
         {
             if (machine == null) return false;
             if (machine.Schedules == null) return false;
-            if (machine.LinkedCompay == null || machine.LinkedCompay.Length == 0) return false;
+            if (machine.LinkedCompany == null || machine.LinkedCompany.Length == 0) return false;
             if (machine.LinkedMachineID <= 0) return false;
             foreach (var schedule in machine.Schedules)
             {
@@ -352,7 +352,7 @@ namespace RenlaRel
         {
             foreach (var it in Machines)
             {
-                if (it.LinkedCompay == company && it.LinkedMachineID == id)
+                if (it.LinkedCompany == company && it.LinkedMachineID == id)
                 {
                     return it;
                 }
@@ -530,7 +530,7 @@ namespace RenlaRel
         /// Reads the count from the first line of the file. If the line is missing or not a number,
         /// the result is 0.
         /// </summary>
-        public static int GetSynedAttRecordCount(WTMachine machine)
+        public static int GetSyncedAttRecordCount(WTMachine machine)
         {
             int count = 0;
             string file = FileAttLogOf(machine);
@@ -554,7 +554,7 @@ namespace RenlaRel
         public static async Task SyncAttLogsToServer(WTMachine machine, List<AttLog> logs)
         {
             if (logs == null || logs.Count == 0) return;
-            if (machine.LinkedCompay == null || machine.LinkedCompay.Length == 0 || machine.LinkedMachineID == 0) return;
+            if (machine.LinkedCompany == null || machine.LinkedCompany.Length == 0 || machine.LinkedMachineID == 0) return;
             if (machine.LinkedMachineID == 0) return;
             List<AttLog> filteredList = new List<AttLog>();
             DateTime minDate = JSCD.MillisToDateTime(0);

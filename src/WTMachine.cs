@@ -29,7 +29,7 @@ namespace RenlaRel
         public int AttRecordCapacity { get; private set; }
         public bool IsConnected { get; private set; }
 
-        public string LinkedCompay { get; set; }
+        public string LinkedCompany { get; set; }
         public int LinkedMachineID { get; set; }
         public string Name { get; set; }
         public DateTime LastRecordTime { get; set; }
@@ -267,7 +267,7 @@ namespace RenlaRel
                 this.Manufacturer ?? "",
                 this.ManufacturingTime ?? "",
                 this.IsConnected,
-                this.LinkedCompay ?? "",
+                this.LinkedCompany ?? "",
                 this.LinkedMachineID,
                 this.Name ?? "",
                 lastTime,
@@ -313,7 +313,7 @@ namespace RenlaRel
             result.Manufacturer = data["Manufacturer"] as string;
             result.ManufacturingTime = data["ManufacturingTime"] as string;
 
-            result.LinkedCompay = data["LinkedCompay"] as string;
+            result.LinkedCompany = data["LinkedCompay"] as string;
             result.LinkedMachineID = (int)data["LinkedMachineID"];
             result.Name = data["Name"] as string;
             result.Schedules = WTMSchedule.ReadArray(data);
@@ -341,7 +341,7 @@ namespace RenlaRel
             data.Add("Manufacturer", Manufacturer);
             data.Add("ManufacturingTime", ManufacturingTime);
 
-            data.Add("LinkedCompay", LinkedCompay);
+            data.Add("LinkedCompay", LinkedCompany);
             data.Add("LinkedMachineID", LinkedMachineID);
             data.Add("Name", Name);
 
@@ -455,7 +455,7 @@ namespace RenlaRel
         public string Manufacturer { get; private set; }
         public string ManufacturingTime { get; private set; }
 
-        public DeviceInfo(string firmwareVersion, string mac, string serialNumber, string platform, string deviceName, string manufacturer, string manufacturerTime)
+        public DeviceInfo(string firmwareVersion, string mac, string serialNumber, string platform, string deviceName, string manufacturer, string manufacturingTime)
         {
             this.FirmwareVersion = firmwareVersion;
             this.Mac = mac;
@@ -463,22 +463,22 @@ namespace RenlaRel
             this.Platform = platform;
             this.DeviceName = deviceName;
             this.Manufacturer = manufacturer;
-            this.ManufacturingTime = manufacturerTime;
+            this.ManufacturingTime = manufacturingTime;
         }
 
-        public string ToJS(int ident = 0)
+        public string ToJS(int indent = 0)
         {
             // Each indent level adds two spaces before every property line and the closing brace.
-            string id = String.Concat(Enumerable.Repeat("  ", ident));
+            string indentString = String.Concat(Enumerable.Repeat("  ", indent));
             string js = "{\n";
-            js += id + "  serialNumber: " + JSCD.ToJS(SerialNumber, 0) + ",\n";
-            js += id + "  firmwareVersion: " + JSCD.ToJS(FirmwareVersion, 0) + ",\n";
-            js += id + "  mac: " + JSCD.ToJS(Mac, 0) + ",\n";
-            js += id + "  platform: " + JSCD.ToJS(Platform, 0) + ",\n";
-            js += id + "  deviceName: " + JSCD.ToJS(DeviceName, 0) + ",\n";
-            js += id + "  manufacturer: " + JSCD.ToJS(Manufacturer, 0) + ",\n";
-            js += id + "  manufacturingTime: " + JSCD.ToJS(ManufacturingTime, 0) + ",\n";
-            js += id + "}";
+            js += indentString + "  serialNumber: " + JSCD.ToJS(SerialNumber, 0) + ",\n";
+            js += indentString + "  firmwareVersion: " + JSCD.ToJS(FirmwareVersion, 0) + ",\n";
+            js += indentString + "  mac: " + JSCD.ToJS(Mac, 0) + ",\n";
+            js += indentString + "  platform: " + JSCD.ToJS(Platform, 0) + ",\n";
+            js += indentString + "  deviceName: " + JSCD.ToJS(DeviceName, 0) + ",\n";
+            js += indentString + "  manufacturer: " + JSCD.ToJS(Manufacturer, 0) + ",\n";
+            js += indentString + "  manufacturingTime: " + JSCD.ToJS(ManufacturingTime, 0) + ",\n";
+            js += indentString + "}";
             return js;
         }
     }

@@ -367,7 +367,7 @@ namespace RenlaRel
                         string.Format("  numOfAttRecord: {0},\n", machine.NumOfAttRecord) +
                         string.Format("  userCapacity: {0},\n", machine.UserCapacity) +
                         string.Format("  attRecordCapacity: {0},\n", machine.AttRecordCapacity) +
-                        string.Format("  sysnedRecordCount: {0}\n", WTMManager.GetSynedAttRecordCount(machine)) +
+                        string.Format("  sysnedRecordCount: {0}\n", WTMManager.GetSyncedAttRecordCount(machine)) +
                         "}";
                     }
                     else

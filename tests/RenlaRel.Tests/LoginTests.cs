@@ -18,12 +18,12 @@ namespace RenlaRel.Tests
 
             object session = await KVCli.Login("demo", "admin", "secret");
             Assert.True(await KVCli.SaveSession(session));
-            Assert.True(await KVCli.LoadDBConfiguation());
+            Assert.True(await KVCli.LoadDBConfiguration());
             Assert.Equal("Nguyễn Văn An", KVCli.User.FullName);
             Assert.Equal("Công ty Demo", KVCli.Company.Name);
 
             await KVCli.Logout();
-            Assert.False(await KVCli.LoadDBConfiguation());
+            Assert.False(await KVCli.LoadDBConfiguration());
         }
 
         static T Field<T>(LoginForm form, string name)

@@ -55,14 +55,14 @@ namespace RenlaRel.Tests
             machine.LoadInfo();
             machine.Disconnect();
             machine.Name = @"Kho C:\new";
-            machine.LinkedCompay = "demo";
+            machine.LinkedCompany = "demo";
             machine.LinkedMachineID = 7;
             machine.LastRecordTime = new DateTime(2026, 3, 4, 5, 6, 7);
             machine.Schedules = new[] { new WTMSchedule("every_week", 90000000, "w1"), new WTMSchedule("every_month", 2419200000, "m1") };
             WTMManager.Save(machine);
 
             var read = WTMachine.Read(JSCD.FromAssignExpressionScript(File.ReadAllText(WTMManager.FileConfigOf("SN-SAVE"))));
-            Assert.Equal(("127.0.0.21", "SN-SAVE", "K40", @"Kho C:\new", "demo", 7), (read.IP, read.SerialNumber, read.DeviceName, read.Name, read.LinkedCompay, read.LinkedMachineID));
+            Assert.Equal(("127.0.0.21", "SN-SAVE", "K40", @"Kho C:\new", "demo", 7), (read.IP, read.SerialNumber, read.DeviceName, read.Name, read.LinkedCompany, read.LinkedMachineID));
             Assert.Equal(machine.LastRecordTime, read.LastRecordTime);
             Assert.Equal(new[] { "every_week 90000000 w1", "every_month 2419200000 m1" }, read.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID));
         }
@@ -90,7 +90,7 @@ namespace RenlaRel.Tests
             Assert.Equal(expected, merged.Select(text));
             using (var reader = new StreamReader(WTMManager.FileAttLogOf(machine)))
                 Assert.Equal(expected, AttLog.FromStreamReader(reader).Select(text));
-            Assert.Equal(5, WTMManager.GetSynedAttRecordCount(machine));
+            Assert.Equal(5, WTMManager.GetSyncedAttRecordCount(machine));
 
             // A damaged stored file is left as it is.
             File.WriteAllText(WTMManager.FileAttLogOf(machine), "damaged");

@@ -20,7 +20,7 @@ namespace RenlaRel.Tests
             machine.Connect();
             machine.LoadInfo();
             machine.Disconnect();
-            machine.LinkedCompay = "demo";
+            machine.LinkedCompany = "demo";
             machine.LinkedMachineID = 1;
             lock (WTMManager.Lock) WTMManager.AddMachine(machine);
             return machine;
@@ -48,8 +48,8 @@ namespace RenlaRel.Tests
 
             Assert.Contains("\"name\": \"Kho hàng\"", TestHost.Get("/loadWTMachineDataList"));
             WTMachine machine = WTMManager.GetMachine("SN-LINK");
-            Assert.Equal(("demo", 2, "Kho hàng", 2), (machine.LinkedCompay, machine.LinkedMachineID, machine.Name, machine.DBVer));
-            Assert.Equal(("", 0), (stale.LinkedCompay, stale.LinkedMachineID));
+            Assert.Equal(("demo", 2, "Kho hàng", 2), (machine.LinkedCompany, machine.LinkedMachineID, machine.Name, machine.DBVer));
+            Assert.Equal(("", 0), (stale.LinkedCompany, stale.LinkedMachineID));
             Assert.Equal("every_day 3600000 d1", string.Join(",", machine.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID)));
             Assert.StartsWith("ok", TestHost.Get("/database_load?task=input_form_load_worktime_machines"));
         }
@@ -66,7 +66,7 @@ namespace RenlaRel.Tests
             await WTMManager.SyncAttrLogsFromMachine(machine);
             Assert.Equal(new[] { 100, 100, 50 }, HrService.Server.ImportSizes("demo", 1).Skip(before));
             Assert.Equal(TaskInfoStatus.Completed, StatusOf("SN-SYNC"));
-            Assert.Equal(260, WTMManager.GetSynedAttRecordCount(machine));
+            Assert.Equal(260, WTMManager.GetSyncedAttRecordCount(machine));
 
             await WTMManager.SyncAttrLogsFromMachine(machine);
             Assert.Equal(before + 3, HrService.Server.ImportSizes("demo", 1).Length);
