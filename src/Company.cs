@@ -44,16 +44,16 @@ namespace RenlaRel
         { 
             get 
             {
-                string assPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
+                string resourcesDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
                 switch (this.Code)
                 {
                     case "tpn":
                     case "ntp":
-                        return Path.Combine(assPath, "httpdoc\\asset\\logo-eldarix.png");
+                        return Path.Combine(resourcesDir, "httpdoc\\asset\\logo-eldarix.png");
                     case "prilevel":
-                        return Path.Combine(assPath, "httpdoc\\asset\\Logo_PRILEVEL_xanh.png");
+                        return Path.Combine(resourcesDir, "httpdoc\\asset\\Logo_PRILEVEL_xanh.png");
                     default:
-                        return Path.Combine(assPath, "httpdoc\\asset\\LorraTix.png");
+                        return Path.Combine(resourcesDir, "httpdoc\\asset\\LorraTix.png");
                 }
             }
         }

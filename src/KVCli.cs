@@ -58,7 +58,7 @@ namespace RenlaRel
         /// </summary>
         public static string GetDeviceId()
         {
-            string diskId = string.Empty;
+            string deviceId = string.Empty;
             bool idFound = false;
             try
             {
@@ -68,12 +68,12 @@ namespace RenlaRel
                 {
                     if (queryObj["SystemName"] != null)
                     {
-                        diskId += queryObj["SystemName"].ToString().Replace("-", "");
+                        deviceId += queryObj["SystemName"].ToString().Replace("-", "");
                         idFound = true;
                     }
                     if (queryObj["ProcessorId"] != null)
                     {
-                        diskId += queryObj["ProcessorId"].ToString();
+                        deviceId += queryObj["ProcessorId"].ToString();
                         idFound = true;
                     }
 
@@ -89,17 +89,17 @@ namespace RenlaRel
 
             if (!idFound)
             {
-                diskId = LocalStorage.GetItem("device_id");
-                if (diskId == null)
+                deviceId = LocalStorage.GetItem("device_id");
+                if (deviceId == null)
                 {
                     // Example: "NOID" plus 16 characters from A-Z and 0-9 gives a 20-character id.
-                    diskId = "NOID" + GenerateRandomString(16);
-                    LocalStorage.SetItem("device_id", diskId);
+                    deviceId = "NOID" + GenerateRandomString(16);
+                    LocalStorage.SetItem("device_id", deviceId);
                     LocalStorage.Commit();
                 }
             }
 
-            return diskId;
+            return deviceId;
         }
 
 

@@ -30,7 +30,7 @@ namespace RenlaRel
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(LanroTorTMWConnect));
             this.company_img = new System.Windows.Forms.PictureBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this.setting_btn = new System.Windows.Forms.Button();
             this.logout_btn = new System.Windows.Forms.Button();
             this.avatar_img = new System.Windows.Forms.PictureBox();
             this.username_lb = new System.Windows.Forms.Label();
@@ -50,12 +50,12 @@ namespace RenlaRel
             this.company_img.TabStop = false;
             this.company_img.LoadCompleted += new System.ComponentModel.AsyncCompletedEventHandler(this.company_img_LoadCompleted);
             // 
-            // button1
+            // setting_btn
             // 
-            resources.ApplyResources(this.button1, "button1");
-            this.button1.Name = "button1";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            resources.ApplyResources(this.setting_btn, "setting_btn");
+            this.setting_btn.Name = "setting_btn";
+            this.setting_btn.UseVisualStyleBackColor = true;
+            this.setting_btn.Click += new System.EventHandler(this.setting_btn_Click);
             // 
             // logout_btn
             // 
@@ -100,7 +100,7 @@ namespace RenlaRel
             this.Controls.Add(this.username_lb);
             this.Controls.Add(this.avatar_img);
             this.Controls.Add(this.logout_btn);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.setting_btn);
             this.Controls.Add(this.company_img);
             this.Cursor = System.Windows.Forms.Cursors.Default;
             this.Name = "LanroTorTMWConnect";
@@ -116,7 +116,7 @@ namespace RenlaRel
         #endregion
 
         private System.Windows.Forms.PictureBox company_img;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button setting_btn;
         private System.Windows.Forms.Button logout_btn;
         private System.Windows.Forms.PictureBox avatar_img;
         private System.Windows.Forms.Label username_lb;

@@ -53,7 +53,7 @@ namespace RenlaRel
             if (!Visible) BeginInvoke((MethodInvoker)Hide);
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void setting_btn_Click(object sender, EventArgs e)
         {
             System.Diagnostics.Process.Start("http://localhost:8128");
         }

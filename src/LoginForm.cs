@@ -89,8 +89,8 @@ namespace RenlaRel
                 object session = await KVCli.Login(code, username, password);                
                 if (session != null)
                 {
-                    bool watRecSess = await KVCli.SaveSession(session);
-                    if (watRecSess)
+                    bool sessionSaved = await KVCli.SaveSession(session);
+                    if (sessionSaved)
                         complete = await KVCli.LoadDBConfiguration();                    
                     if (!complete)
                     {

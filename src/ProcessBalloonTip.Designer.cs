@@ -16,7 +16,7 @@ namespace RenlaRel
         private void InitializeComponent()
         {
             this.message_lb = new System.Windows.Forms.Label();
-            this.progressBar1 = new System.Windows.Forms.ProgressBar();
+            this.progress_bar = new System.Windows.Forms.ProgressBar();
             this.close_btn = new System.Windows.Forms.Button();
             this.title_lb = new System.Windows.Forms.Label();
             this.SuspendLayout();
@@ -31,13 +31,13 @@ namespace RenlaRel
             this.message_lb.TabIndex = 0;
             this.message_lb.Text = "Đang đồng bộ";
             // 
-            // progressBar1
+            // progress_bar
             // 
-            this.progressBar1.Location = new System.Drawing.Point(12, 70);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(387, 16);
-            this.progressBar1.TabIndex = 1;
-            this.progressBar1.Value = 10;
+            this.progress_bar.Location = new System.Drawing.Point(12, 70);
+            this.progress_bar.Name = "progress_bar";
+            this.progress_bar.Size = new System.Drawing.Size(387, 16);
+            this.progress_bar.TabIndex = 1;
+            this.progress_bar.Value = 10;
             // 
             // close_btn
             // 
@@ -77,7 +77,7 @@ namespace RenlaRel
             this.ControlBox = false;
             this.Controls.Add(this.title_lb);
             this.Controls.Add(this.close_btn);
-            this.Controls.Add(this.progressBar1);
+            this.Controls.Add(this.progress_bar);
             this.Controls.Add(this.message_lb);
             this.Font = new System.Drawing.Font("Arial", 12.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
@@ -94,7 +94,7 @@ namespace RenlaRel
         }
 
         private System.Windows.Forms.Label message_lb;
-        private System.Windows.Forms.ProgressBar progressBar1;
+        private System.Windows.Forms.ProgressBar progress_bar;
         private System.Windows.Forms.Button close_btn;
         private System.Windows.Forms.Label title_lb;
     }

@@ -78,7 +78,7 @@ namespace RenlaRel
                 if (text != null) instance.message_lb.Text = text;
                 // -1 leaves the bar as it is. Any other value must lie within the bar's Minimum
                 // and Maximum, or ProgressBar throws.
-                if (value != -1) instance.progressBar1.Value = value;
+                if (value != -1) instance.progress_bar.Value = value;
             }));
         }
 

@@ -238,9 +238,9 @@ namespace RenlaRel
 			}
 			else
 			{
-				long hexNu = long.Parse( numberContent );
-				if( hexNu >= int.MinValue && hexNu <= int.MaxValue ) return (int)( hexNu );
-				else return hexNu;
+				long number = long.Parse( numberContent );
+				if( number >= int.MinValue && number <= int.MaxValue ) return (int)( number );
+				else return number;
 			}
 		}
 

@@ -16,20 +16,20 @@ namespace RenlaRel
 		private void InitializeComponent()
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager( typeof( StartUpForm ) );
-			this.pictureBox1 = new System.Windows.Forms.PictureBox();
+			this.logo_img = new System.Windows.Forms.PictureBox();
 			this.action_lb = new System.Windows.Forms.Label();
-			( (System.ComponentModel.ISupportInitialize)( this.pictureBox1 ) ).BeginInit();
+			( (System.ComponentModel.ISupportInitialize)( this.logo_img ) ).BeginInit();
 			this.SuspendLayout();
 			// 
-			// pictureBox1
+			// logo_img
 			// 
-			this.pictureBox1.Image = global::RenlaRel.Properties.Resources.LorraTix;
-			this.pictureBox1.InitialImage = global::RenlaRel.Properties.Resources.LorraTix;
-			this.pictureBox1.Location = new System.Drawing.Point( 20, 20 );
-			this.pictureBox1.Name = "pictureBox1";
-			this.pictureBox1.Size = new System.Drawing.Size( 231, 46 );
-			this.pictureBox1.TabIndex = 0;
-			this.pictureBox1.TabStop = false;
+			this.logo_img.Image = global::RenlaRel.Properties.Resources.LorraTix;
+			this.logo_img.InitialImage = global::RenlaRel.Properties.Resources.LorraTix;
+			this.logo_img.Location = new System.Drawing.Point( 20, 20 );
+			this.logo_img.Name = "logo_img";
+			this.logo_img.Size = new System.Drawing.Size( 231, 46 );
+			this.logo_img.TabIndex = 0;
+			this.logo_img.TabStop = false;
 			// 
 			// action_lb
 			// 
@@ -47,7 +47,7 @@ namespace RenlaRel
 			this.ClientSize = new System.Drawing.Size( 271, 116 );
 			this.ControlBox = false;
 			this.Controls.Add( this.action_lb );
-			this.Controls.Add( this.pictureBox1 );
+			this.Controls.Add( this.logo_img );
 			this.Font = new System.Drawing.Font( "Arial", 12.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ( (byte)( 0 ) ) );
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
 			this.Icon = ( (System.Drawing.Icon)( resources.GetObject( "$this.Icon" ) ) );
@@ -58,12 +58,12 @@ namespace RenlaRel
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "StartUpForm";
 			this.Load += new System.EventHandler( this.StartUpForm_Load );
-			( (System.ComponentModel.ISupportInitialize)( this.pictureBox1 ) ).EndInit();
+			( (System.ComponentModel.ISupportInitialize)( this.logo_img ) ).EndInit();
 			this.ResumeLayout( false );
 			this.PerformLayout();
 		}
 
-		private System.Windows.Forms.PictureBox pictureBox1;
+		private System.Windows.Forms.PictureBox logo_img;
 		private System.Windows.Forms.Label action_lb;
 	}
 }

@@ -243,7 +243,7 @@ namespace RenlaRel
                     if (NeedTrigger(machine, prevTime, now))
                     {
                         ProcessBalloonTip.ShowTip(string.IsNullOrEmpty(machine.Name) ? machine.SerialNumber : machine.Name, "Bắt đầu đồng bộ", 0);
-                        task = SyncAttrLogsFromMachine(machine);
+                        task = SyncAttLogsFromMachine(machine);
                         tasks.Add(task);
                     }
                 }
@@ -299,7 +299,7 @@ namespace RenlaRel
         /// A clock that does not answer a ping within 8000 ms is skipped without any message.
         /// Failing to connect or to read gives a null log list, which is reported as a failed sync.
         /// </summary>
-        public static async Task SyncAttrLogsFromMachine(WTMachine machine)
+        public static async Task SyncAttLogsFromMachine(WTMachine machine)
         {
             var isOnline = await RenlaRel.NetTool.Ping(machine.IP, 8000);
             if (!isOnline) return;
@@ -510,9 +510,9 @@ namespace RenlaRel
 
             // Writes to a ".tmp" file first and then moves it into place. A crash while writing
             // leaves the old file as it was.
-            using(var fileStream2 = File.Create(file + ".tmp"))
+            using(var fileStream = File.Create(file + ".tmp"))
             {
-                using (StreamWriter streamWriter = new StreamWriter(fileStream2))
+                using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
                     AttLog.ToStreamWriter(streamWriter, logs);
                 }

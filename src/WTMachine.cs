@@ -213,7 +213,7 @@ namespace RenlaRel
             if (!IsConnected) return;
             zkec.EnableDevice(this.MachineNumber, false);
             string firmwareVersion = "";
-            string Mac = "";
+            string mac = "";
             string serialNumber = "";
             string platform = "";
             string deviceName = "";
@@ -221,7 +221,7 @@ namespace RenlaRel
             string manufactureTime = "";
 
             zkec.GetFirmwareVersion(this.MachineNumber, ref firmwareVersion);
-            zkec.GetDeviceMAC(this.MachineNumber, ref Mac);
+            zkec.GetDeviceMAC(this.MachineNumber, ref mac);
             zkec.GetSerialNumber(this.MachineNumber, out serialNumber);
             zkec.GetPlatform(this.MachineNumber, ref platform);
             zkec.GetProductCode(this.MachineNumber, out deviceName);
@@ -230,7 +230,7 @@ namespace RenlaRel
 
 
             this.FirmwareVersion = firmwareVersion;
-            this.Mac = Mac;
+            this.Mac = mac;
             this.SerialNumber = serialNumber;
             this.Platform = platform;
             this.DeviceName = deviceName;
@@ -239,7 +239,7 @@ namespace RenlaRel
             // DeviceInfo is built from the same values as the properties, so both stay consistent
             // after each load.
             zkec.EnableDevice(this.MachineNumber, true);
-            this.DeviceInfo = new DeviceInfo(firmwareVersion, Mac, serialNumber, platform, deviceName, manufacturer, manufactureTime);
+            this.DeviceInfo = new DeviceInfo(firmwareVersion, mac, serialNumber, platform, deviceName, manufacturer, manufactureTime);
         }
 
         public override int GetHashCode()
@@ -280,7 +280,7 @@ namespace RenlaRel
         public static WTMachine Read(Dictionary<string, object> data)
         {
             long lastTime = 0;
-            int DBVer2 = 0;
+            int dbVer = 0;
             if (data.ContainsKey("LastRecordTime"))
             {
                 // Parsed from text so any numeric boxed type is accepted; an unparsable value
@@ -291,7 +291,7 @@ namespace RenlaRel
             {
                 // Unboxing requires the stored value to be a boxed int; another numeric type
                 // throws InvalidCastException.
-                DBVer2 = (int)data["DBVer"];
+                dbVer = (int)data["DBVer"];
             }
             // The parameterless constructor still consumes an automatic machine number, which the
             // stored MachineNumber then overwrites.
@@ -318,7 +318,7 @@ namespace RenlaRel
             result.Name = data["Name"] as string;
             result.Schedules = WTMSchedule.ReadArray(data);
             result.LastRecordTime = JSCD.MillisToDateTime(lastTime);
-            result.DBVer = DBVer2;
+            result.DBVer = dbVer;
 
             return result;
         }

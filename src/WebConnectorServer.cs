@@ -493,7 +493,7 @@ namespace RenlaRel
             }
             else
             {
-                await WTMManager.SyncAttrLogsFromMachine(machine);
+                await WTMManager.SyncAttLogsFromMachine(machine);
                 responseString = "module.exports = " + "true" + ";";
             }
             byte[] buffer = Encoding.UTF8.GetBytes(responseString);

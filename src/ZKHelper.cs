@@ -12,7 +12,7 @@ namespace RenlaRel
     static class ZKHelper
     {
         public static CZKEMClass zkec = new CZKEMClass();
-        private static WTMachine shareMachine = new WTMachine();
+        private static WTMachine sharedMachine = new WTMachine();
 
         public static string DATE_TIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
 
@@ -21,32 +21,32 @@ namespace RenlaRel
         /// </summary>
         public static bool Connect(string ip, int port = 4370, int commKey = 0)
         {
-            if(shareMachine.IsConnected) shareMachine.Disconnect();
-            shareMachine.IP = ip;
-            shareMachine.Port = port;
-            shareMachine.CommKey = commKey;
-            return shareMachine.Connect();
+            if(sharedMachine.IsConnected) sharedMachine.Disconnect();
+            sharedMachine.IP = ip;
+            sharedMachine.Port = port;
+            sharedMachine.CommKey = commKey;
+            return sharedMachine.Connect();
         }
 
         public static void Disconnect()
         {
-            shareMachine.Disconnect();
+            sharedMachine.Disconnect();
         }
 
         public static AttLog[] GetAttLog()
         {
-            return shareMachine.GetAttLog();
+            return sharedMachine.GetAttLog();
         }
 
         public static AttLog[] GetAttLog(DateTime from, DateTime to)
         {
-            return shareMachine.GetAttLog(from, to);
+            return sharedMachine.GetAttLog(from, to);
         }
 
         public static DeviceInfo GetDeviceInfo()
         {
-            shareMachine.LoadInfo();
-            return shareMachine.DeviceInfo;
+            sharedMachine.LoadInfo();
+            return sharedMachine.DeviceInfo;
         }
     }
 }

@@ -63,12 +63,12 @@ namespace RenlaRel.Tests
             machine.LastRecordTime = start.AddMinutes(37 * 9);
             int before = HrService.Server.ImportSizes("demo", 1).Length;
 
-            await WTMManager.SyncAttrLogsFromMachine(machine);
+            await WTMManager.SyncAttLogsFromMachine(machine);
             Assert.Equal(new[] { 100, 100, 50 }, HrService.Server.ImportSizes("demo", 1).Skip(before));
             Assert.Equal(TaskInfoStatus.Completed, StatusOf("SN-SYNC"));
             Assert.Equal(260, WTMManager.GetSyncedAttRecordCount(machine));
 
-            await WTMManager.SyncAttrLogsFromMachine(machine);
+            await WTMManager.SyncAttLogsFromMachine(machine);
             Assert.Equal(before + 3, HrService.Server.ImportSizes("demo", 1).Length);
         }
 
@@ -80,13 +80,13 @@ namespace RenlaRel.Tests
 
             WTMachine machine = LinkedClock("127.0.0.44", "SN-GONE", DateTime.Today, 3);
             File.Delete(Path.Combine("devices", "127.0.0.44.txt"));
-            await WTMManager.SyncAttrLogsFromMachine(machine);
+            await WTMManager.SyncAttLogsFromMachine(machine);
             Assert.Equal(TaskInfoStatus.Failed, StatusOf("SN-GONE"));
 
             // The server knows no machine 99, so its records are sent again next time.
             WTMachine refused = LinkedClock("127.0.0.45", "SN-REFUSED", DateTime.Today, 3);
             refused.LinkedMachineID = 99;
-            await WTMManager.SyncAttrLogsFromMachine(refused);
+            await WTMManager.SyncAttLogsFromMachine(refused);
             Assert.Equal(default(DateTime), refused.LastRecordTime);
         }
 
