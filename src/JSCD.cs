@@ -118,7 +118,7 @@ namespace RenlaRel
             {
                 // Values in Int32 range come back as int and wider ones as long. So 5 gives int,
                 // while 3000000000 gives long.
-                if (value >=-2147483648 && value <= 2147483647)
+                if (value >= int.MinValue && value <= int.MaxValue)
                 {
                     return (int)value;
                 }
@@ -443,7 +443,7 @@ namespace RenlaRel
             else if (b is long)
                 return ToJS((long)b, indent);
             else if (b is int)
-                return ToJS((long)((int)b), indent);
+                return ToJS((int)b, indent);
             else
                 return Convert.ToString(b, CultureInfo.InvariantCulture);
         }

@@ -203,7 +203,7 @@ namespace RenlaRel
             int h = company_img.Size.Height;
             // Keeps the logo's aspect ratio at the current height; example: a 200x100 image in a
             // 40-high box gives width 80.
-            int w = (int)(h * company_img.Image.Size.Width / company_img.Image.Size.Height);
+            int w = h * company_img.Image.Size.Width / company_img.Image.Size.Height;
 
             company_img.Size = new Size(w, h);
         }

@@ -66,7 +66,7 @@ namespace RenlaRel
                     // Đảm bảo rằng phản hồi là thành công
                     response.EnsureSuccessStatusCode();
 
-                    string responseBody = await response.Content.ReadAsStringAsync();
+                    await response.Content.ReadAsStringAsync();
 
                 }
                 catch (HttpRequestException e)

@@ -42,7 +42,7 @@ namespace RenlaRel
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes( text );
 			string b64 = Convert.ToBase64String( bytes );
-			return b64.Length.ToString() + "#" + Convert.ToBase64String( bytes );
+			return b64.Length.ToString() + "#" + b64;
 		}
 
 		static public string EncodeContent( long number )
@@ -123,7 +123,7 @@ namespace RenlaRel
 			// int whenever the value fits.
 			if( o is int)
 			{
-				ret += TYPE_NUMBER + "#" + EncodeContent( (long)((int)o) );
+				ret += TYPE_NUMBER + "#" + EncodeContent( (int)o );
 			}
 			else if (o is long)
 			{
@@ -239,7 +239,7 @@ namespace RenlaRel
 			else
 			{
 				long number = long.Parse( numberContent );
-				if( number >= int.MinValue && number <= int.MaxValue ) return (int)( number );
+				if( number >= int.MinValue && number <= int.MaxValue ) return (int)number;
 				else return number;
 			}
 		}
@@ -273,7 +273,7 @@ namespace RenlaRel
 			}
 			else if( number is int )
 			{
-				millis = (long)( (int)number );
+				millis = (int)number;
 			}
 			return JSCD.MillisToDateTime( millis );
 		}

@@ -31,8 +31,7 @@ namespace RenlaRel
                 const string url = "https://ui-avatars.com/api/?background=0D8ABC&color=fff&name=";
                 // Only the first letter of UserName is sent as the avatar initial; an empty name
                 // throws IndexOutOfRangeException.
-                char c = UserName[0];
-                return url.ToString() + c.ToString();
+                return url + UserName[0];
             }
         }
     }

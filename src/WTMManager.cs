@@ -301,7 +301,7 @@ namespace RenlaRel
         /// </summary>
         public static async Task SyncAttLogsFromMachine(WTMachine machine)
         {
-            var isOnline = await RenlaRel.NetTool.Ping(machine.IP, 8000);
+            var isOnline = await NetTool.Ping(machine.IP, 8000);
             if (!isOnline) return;
             var name = machine.Name ?? machine.DeviceName;
             if (string.IsNullOrEmpty(name)) name = machine.SerialNumber;
@@ -555,10 +555,8 @@ namespace RenlaRel
         {
             if (logs == null || logs.Count == 0) return;
             if (machine.LinkedCompany == null || machine.LinkedCompany.Length == 0 || machine.LinkedMachineID == 0) return;
-            if (machine.LinkedMachineID == 0) return;
             List<AttLog> filteredList = new List<AttLog>();
-            DateTime minDate = JSCD.MillisToDateTime(0);
-            minDate = machine.LastRecordTime;
+            DateTime minDate = machine.LastRecordTime;
             DateTime maxDate = minDate;
             foreach (var it in logs)
             {

@@ -46,7 +46,7 @@ namespace RenlaRel
 
         private zkemkeeper.CZKEMClass zkec = null;
 
-        public int DBVer = new int();
+        public int DBVer;
 
         public WTMachine(string ip, int port = 4370, int commKey = 0, int machineNumber = 0)
         {
@@ -131,7 +131,6 @@ namespace RenlaRel
             List<AttLog> result = new List<AttLog>();
 
             //*** Read all attlogs. Through this method, the indRecord will be invalid. ***
-            long a = DateTime.Now.Ticks;
             if (zkec.ReadGeneralLogData(this.MachineNumber))
             {
                 // Repeats until the SDK reports no more records; an empty log gives an empty

@@ -275,7 +275,6 @@ namespace RenlaRel
         static void HandleGetLocalIpAddress(HttpListenerRequest request, HttpListenerResponse response)
         {
             string[] ips = GetLocalIPAddresses();
-            response.ContentType = ContentTypeOf(".js");
             string js = "module.exports = \"" + String.Join(";", ips) + "\".split(\";\")";
             byte[] buffer = Encoding.UTF8.GetBytes(js);
             response.ContentType = "application/javascript";
@@ -296,18 +295,16 @@ namespace RenlaRel
 
             DateTime from;
             DateTime to;
-            string format = "yyyy-MM-dd HH:mm:ss";
-            if (!(fromSt != null && DateTime.TryParseExact(fromSt, format, CultureInfo.CurrentCulture, DateTimeStyles.None, out from))) {
+            if (!(fromSt != null && DateTime.TryParseExact(fromSt, WTMachine.DATE_TIME_FORMAT, CultureInfo.CurrentCulture, DateTimeStyles.None, out from))) {
                 from = new DateTime(1890, 1, 1);
             }
-            if (!(toSt != null && DateTime.TryParseExact(toSt, format, CultureInfo.CurrentCulture, DateTimeStyles.None, out to)))
+            if (!(toSt != null && DateTime.TryParseExact(toSt, WTMachine.DATE_TIME_FORMAT, CultureInfo.CurrentCulture, DateTimeStyles.None, out to)))
             {
                 to = DateTime.Now.AddDays(30);
             }
 
             AttLog[] logs = null;
-            System.Net.IPAddress IP;
-            if (!string.IsNullOrEmpty(ip) && System.Net.IPAddress.TryParse(ip, out IP))
+            if (!string.IsNullOrEmpty(ip) && IPAddress.TryParse(ip, out _))
             {
                 if (ZKHelper.Connect(ip, 4370, 0)) {
                     logs = ZKHelper.GetAttLog(from, to);
@@ -330,8 +327,7 @@ namespace RenlaRel
             string ip = request.QueryString["ip"];
 
             DeviceInfo info = null;
-            System.Net.IPAddress IP;
-            if (!string.IsNullOrEmpty(ip) && System.Net.IPAddress.TryParse(ip, out IP))
+            if (!string.IsNullOrEmpty(ip) && IPAddress.TryParse(ip, out _))
             {
                 if (ZKHelper.Connect(ip, 4370, 0)) {
                     info = ZKHelper.GetDeviceInfo();
