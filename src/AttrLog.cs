@@ -22,7 +22,7 @@ namespace RenlaRel
         public DateTime VerifyTime { get; set; }
         public int WorkCode { get; set; }
 
-        public string toJS()
+        public string ToJS()
         {
             // JavaScript Date months run 0 to 11, so Month-1 turns March (3) into 2. UserId is
             // inserted unescaped, so a quote or backslash in it breaks the literal. Doubled braces

@@ -491,11 +491,11 @@ namespace RenlaRel
         public long Time { get; set; }
         public string ID { get; set; }
 
-        public WTMSchedule(string type = null, long time = 0, string iD = null)
+        public WTMSchedule(string type = null, long time = 0, string id = null)
         {
             this.Type = type;
             this.Time = time;
-            this.ID = iD;
+            this.ID = id;
         }
 
         // input/output
@@ -513,48 +513,48 @@ namespace RenlaRel
         public DateTime GetDateTime()
         {
             DateTime d = DateTime.Now;
-            DateTime result;
-            DateTime result2;
+            DateTime previous;
+            DateTime next;
             switch (Type)
             {
                 case "every_week":
                     // Time is milliseconds from the start of the period; integer division drops
                     // any sub-second part before it is added as seconds.
-                    result = Util.BeginOfWeek(d, DayOfWeek.Monday).AddSeconds(Time / 1000);
+                    previous = Util.BeginOfWeek(d, DayOfWeek.Monday).AddSeconds(Time / 1000);
                     // An offset later than now means this period's occurrence is still ahead, so
                     // the previous one is the period before.
-                    if (result > d)
+                    if (previous > d)
                     {
-                        result2 = result;
-                        result = result.AddDays(-7);
+                        next = previous;
+                        previous = previous.AddDays(-7);
                     }
                     else
                     {
-                        result2 = result.AddDays(7);
+                        next = previous.AddDays(7);
                     }
                         break;
                 case "every_month":
-                    result = Util.BeginOfMonth(d).AddSeconds(Time / 1000);
-                    if (result > d)
+                    previous = Util.BeginOfMonth(d).AddSeconds(Time / 1000);
+                    if (previous > d)
                     {
-                        result2 = result;
-                        result = result.AddMonths(-1);
+                        next = previous;
+                        previous = previous.AddMonths(-1);
                     }
                     else
                     {
-                        result2 = result.AddMonths(1);
+                        next = previous.AddMonths(1);
                     }
                     break;
                 default:
-                    result = Util.BeginOfDay(d).AddSeconds(Time / 1000);
-                    if (result > d)
+                    previous = Util.BeginOfDay(d).AddSeconds(Time / 1000);
+                    if (previous > d)
                     {
-                        result2 = result;
-                        result = result.AddDays(-1);
+                        next = previous;
+                        previous = previous.AddDays(-1);
                     }
                     else
                     {
-                        result2 = result.AddDays(1);
+                        next = previous.AddDays(1);
                     }
                     break;
             }
@@ -564,13 +564,13 @@ namespace RenlaRel
             // Example: daily Time 3600000 (01:00) at 13:00 gives 01:00 today (12 h back) over
             // 01:00 tomorrow (12 h ahead) only on a strict tie break, so the next one wins on a
             // tie.
-            if (Math.Abs((result - d).TotalSeconds) < Math.Abs((result2 - d).TotalSeconds))
+            if (Math.Abs((previous - d).TotalSeconds) < Math.Abs((next - d).TotalSeconds))
             {
-                return result;
+                return previous;
             }
             else
             {
-                return result2;
+                return next;
             }
         }
 
