@@ -347,8 +347,8 @@ namespace RenlaRel
         static void HandleGetDeviceStatus(HttpListenerRequest request, HttpListenerResponse response)
         {
             // url /getDeviceStatus?ident=ipaddress/serialNumber
-            string serialNumber = request.QueryString["ident"];
-            WTMachine machine = WTMManager.GetMachine(serialNumber);
+            string ident = request.QueryString["ident"];
+            WTMachine machine = WTMManager.GetMachine(ident);
             string js = "module.exports = ";
             if (machine != null)
             {
@@ -462,10 +462,10 @@ namespace RenlaRel
 
         static void HandleGetDevice(HttpListenerRequest request, HttpListenerResponse response)
         {
-            // serialNumber is actual serial number of Machine
+            // ident is the actual serial number of the machine
             // or it's the ip address of Machine
-            string serialNumber = request.QueryString["ident"];
-            WTMachine machine = WTMManager.GetMachine(serialNumber);
+            string ident = request.QueryString["ident"];
+            WTMachine machine = WTMManager.GetMachine(ident);
 
             string js = "module.exports = " + JSCD.ToJS(machine);
             byte[] buffer = Encoding.UTF8.GetBytes(js);
@@ -478,7 +478,7 @@ namespace RenlaRel
 
         static async Task HandleTriggerUploadAttLogs(HttpListenerRequest request, HttpListenerResponse response)
         {
-            // serialNumber is actual serial number of Machine
+            // ident is the actual serial number of the machine
             // or it's the ip address of Machine
             string ident = request.QueryString["ident"];
             string responseString = "";
