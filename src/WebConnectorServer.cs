@@ -620,7 +620,6 @@ namespace RenlaRel
             {
                 var res = await KVCli.SaveDeviceConfig(id, config, ver);
                 responseString += JSCD.ToJS(res);
-                if (machine != null) machine.DBVer = ver + 1;
             }
             catch (Exception e)
             {

@@ -51,6 +51,13 @@ namespace RenlaRel.Tests
             Assert.Equal(("demo", 2, "Kho hàng", 2), (machine.LinkedCompany, machine.LinkedMachineID, machine.Name, machine.DBVer));
             Assert.Equal(("", 0), (stale.LinkedCompany, stale.LinkedMachineID));
             Assert.Equal("every_day 3600000 d1", string.Join(",", machine.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID)));
+
+            // A config saved for the linked clock reaches it with the next reload, and its file.
+            config["schedule"] = new object[] { new Dictionary<string, object> { { "type", "every_week" }, { "time", 90000000 }, { "id", "w1" } } };
+            Assert.Contains("\"ver\": 3", TestHost.Get("/saveDeviceConfig?ident=2&ver=2&config=" + Uri.EscapeDataString(SharpCodec.Encode(config))));
+            TestHost.Get("/loadWTMachineDataList");
+            Assert.Equal("every_week 90000000 w1", string.Join(",", machine.Schedules.Select(s => s.Type + " " + s.Time + " " + s.ID)));
+            Assert.Contains("DBVer = 3", File.ReadAllText(Path.Combine("db", "SN-LINK.wtm.cfg")));
             Assert.StartsWith("ok", TestHost.Get("/database_load?task=input_form_load_worktime_machines"));
         }
 
