@@ -26,9 +26,17 @@ namespace RenlaRel.Tests
             return machine;
         }
 
+        // Read under the manager's lock, as the web server does: sync tasks add to the list meanwhile.
         static TaskInfoStatus StatusOf(string serial)
         {
-            return TaskInfoManager.GetTaskInfos().Single(t => t.Tag == serial).Status;
+            lock (TaskInfoManager.Lock)
+                return TaskInfoManager.GetTaskInfos().Single(t => t.Tag == serial).Status;
+        }
+
+        static bool HasCompleted(string serial)
+        {
+            lock (TaskInfoManager.Lock)
+                return TaskInfoManager.GetTaskInfos().Any(t => t.Tag == serial && t.Status == TaskInfoStatus.Completed);
         }
 
         [Fact]
@@ -108,7 +116,7 @@ namespace RenlaRel.Tests
             var flags = BindingFlags.NonPublic | BindingFlags.Static;
             typeof(WTMManager).GetField("prevTime", flags).SetValue(null, DateTime.Now.AddSeconds(-30));
             typeof(WTMManager).GetMethod("TimerCallback", flags).Invoke(null, new object[] { null });
-            for (int i = 0; i < 100 && !TaskInfoManager.GetTaskInfos().Any(t => t.Tag == "SN-TIMER" && t.Status == TaskInfoStatus.Completed); i++)
+            for (int i = 0; i < 100 && !HasCompleted("SN-TIMER"); i++)
                 await Task.Delay(100);
             Assert.Equal(TaskInfoStatus.Completed, StatusOf("SN-TIMER"));
         }
